@@ -363,6 +363,8 @@ sealed class PicoFactoryRecipe
     }
 }
 
+// PicoFactory.cs holds the session the wizard and its checks build on; this copy stays out of the build.
+#if DUPLICATE_PICO_FACTORY_SESSION
 sealed class PicoFactorySession
 {
     internal readonly PicoFactoryRecipe Recipe;
@@ -451,3 +453,4 @@ sealed class PicoFactorySession
         else { BoardIndex++; CurrentIdentity = null; Step = PicoFactoryStep.ChooseBoard; }
     }
 }
+#endif

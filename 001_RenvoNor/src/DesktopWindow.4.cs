@@ -8,7 +8,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using JalveTo.DesktopLibrary;
-using MpePico;
 namespace RenvoNor;
 sealed partial class DesktopWindow : Window
 {

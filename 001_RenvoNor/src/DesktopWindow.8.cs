@@ -1,4 +1,3 @@
-using StandoloneApps;
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -12,8 +11,6 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using JalveTo.DesktopLibrary;
-using RenvoNor.Firmware;
-using JalveTo.PlayerClient;
 
 namespace RenvoNor;
 

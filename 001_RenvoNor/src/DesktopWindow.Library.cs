@@ -5,7 +5,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using JalveTo.DesktopLibrary;
-using StandoloneApps;
 
 namespace RenvoNor;
 

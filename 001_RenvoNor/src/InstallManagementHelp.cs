@@ -1,6 +1,5 @@
 using System.Linq;
 using JalveTo.GameFiles;
-using JalveTo.Installer;
 
 namespace RenvoNor
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using JalveTo.GameFiles;
-using JalveTo.Installer;
 
 namespace RenvoNor
 {
