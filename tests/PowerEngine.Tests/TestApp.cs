@@ -1,0 +1,23 @@
+using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Headless;
+using RenvoNor;
+
+[assembly: AvaloniaTestApplication(typeof(PowerEngine.Tests.TestApp))]
+
+namespace PowerEngine.Tests;
+
+/// <summary>
+/// Starts the program's own DesktopApp on Avalonia's headless platform for window tests, and gives the
+/// whole test run a profile folder of its own before anything reads settings.
+/// </summary>
+public static class TestApp
+{
+    internal static readonly string Profile = Path.Combine(Path.GetTempPath(), "power-engine-tests-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void UseTestProfile() => Environment.SetEnvironmentVariable("MIVIZA_DESKTOP_PROFILE", Profile);
+
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<DesktopApp>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+}
