@@ -282,6 +282,123 @@ internal sealed class AppController
         return true;
     }
 
+    /// <summary>
+    /// Reads the selected card's storage again without querying USB; CheckAtariPreparationAsync
+    /// reads the running firmware afterwards. Null when the selected card is not connected.
+    /// </summary>
+    internal CardScan RefreshCard(string device)
+    {
+        if (preview) return ScanFor(device);
+        var state = Settings.Devices[device];
+        var card = CardTargets.FirstOrDefault(target => target.Root == state.CardRoot && target.Identity == state.CardIdentity);
+        if (card == null) { Scans.Remove(device); return null; }
+        CardDiscovery.Verify(card.Root, card.Identity, device);
+        var scan = CardScanner.Scan(card, device, Catalog, CancellationToken.None, false);
+        Scans[device] = scan;
+        ApplyDetectedSelections(device, scan);
+        SynchronizeMissingFiles(device);
+        return scan;
+    }
+
+    /// <summary>
+    /// Decides whether games may be prepared on the cartridge of scan. Firmware that was not read
+    /// live and settled is read over USB first, and the result is kept in the scan. A ready
+    /// cartridge running an older release that still needs its one-time protected-startup setup
+    /// is sent to the guided BOOTSEL setup; otherwise the preparation policy decides.
+    /// </summary>
+    internal async Task<AtariPreparationDecision> CheckAtariPreparationAsync(string device, CardScan scan, CancellationToken cancel)
+    {
+        if (!preview && scan != null && !scan.IsBootselStorage && !BootselGuide.Preparationless(scan.Firmware))
+        {
+            string diagnostic = "";
+            var live = await Task.Run(() => { AtariFirmwareUsb.Host.Verify(scan.Root, scan.Identity, device); return AtariFirmwareUsb.Read(scan.Root, cancel, out diagnostic); }, cancel);
+            scan.FirmwareUsbDiagnostic = diagnostic;
+            // As in CardScanner.Scan: a report without platform does not replace the stored one.
+            if (live != null && live.Get("Platform").Length > 0) scan.Firmware = live;
+            if (IdentifiedAtariTarget(live).Length > 0) scan.LiveAtariIdentity = live;
+        }
+        cancel.ThrowIfCancellationRequested();
+        var option = firmware.FirstOrDefault(row => row.Target == device && row.Id == Settings.Devices[device].FirmwareId);
+        var decision = AtariCartridgeChoiceRequired(device) ? InspectAtariPreparation(device) : AtariPreparationPolicy.Inspect(option, scan, Settings.BootselAttestations);
+        var report = scan?.Firmware;
+        // Only a stop on a settled, identified cartridge of this platform with matching Duo
+        // versions becomes the BOOTSEL request; warnings, recovery and Library B repair keep
+        // their own message.
+        if (decision.Action == AtariPreparationAction.Stop && option != null && scan != null && !scan.IsBootselStorage && string.IsNullOrEmpty(scan.Warning) &&
+            BootselGuide.Preparationless(report) && report.Get("Platform") == device &&
+            (device != "a8duo" || report.Get("PeerVersion") == report.Get("FirmwareVersion")) &&
+            !AtariPreparationPolicy.RequiresDuoPeerRecovery(option, report) && ProtectedStartupMigration.RequiresConfirmation(option) &&
+            Version.TryParse(report.Get("FirmwareVersion"), out var running) && Version.TryParse(option.FirmwareVersion, out var selected) && running < selected &&
+            !ProtectedStartupMigration.IsConfirmed(option, report, scan.Identity, Settings.BootselAttestations))
+            return new AtariPreparationDecision { Action = AtariPreparationAction.ConfirmBootsel, Message = ProtectedStartupMigration.RequiredMessage };
+        return decision;
+    }
+
+    /// <summary>
+    /// The opt-in support capture needs A8PicoCart firmware 0.8.0 or newer with a build identity,
+    /// which the cartridge stores and the report is checked against.
+    /// </summary>
+    internal bool FirmwareStoredMetadataVerificationSupported(string device, FirmwareOption option)
+    {
+        return device == "a8pico" && option != null && option.Target == device && Regex.IsMatch(option.FirmwareBuild ?? "", "^[0-9a-fA-F]{64}$") &&
+            Version.TryParse(option.FirmwareVersion, out var version) && version >= new Version(0, 8, 0);
+    }
+
+    /// <summary>
+    /// Support capture exists for A8PicoCart only. The returned check verifies the card through
+    /// the USB host before the caller's own verify runs.
+    /// </summary>
+    private static Action SupportCaptureCheck(string device, CardTarget card, Action verify)
+    {
+        if (device != "a8pico" || card == null || card.IsBootselStorage) throw new InvalidOperationException("Choose the cartridge's normal A8PicoCart USB storage first.");
+        return () => { AtariFirmwareUsb.Host.Verify(card.Root, card.Identity, device); verify?.Invoke(); };
+    }
+
+    /// <summary>
+    /// Arms the ten-second capture only while the cartridge runs the selected firmware. The
+    /// session ticket is saved in directory before arming so the report can be read later.
+    /// peerSourceSha256 names a Duo's peer build source, which never applies: Duo has no capture.
+    /// </summary>
+    internal async Task PrepareSupportCaptureAsync(string device, CardTarget card, string peerSourceSha256, string directory, Action verify, CancellationToken cancel)
+    {
+        var check = SupportCaptureCheck(device, card, verify);
+        var option = firmware.FirstOrDefault(row => row.Target == device && row.Id == Settings.Devices[device].FirmwareId);
+        var ticket = A8SupportCapture.Create(card.Identity, option?.FirmwareVersion, option?.FirmwareBuild);
+        await Task.Run(() =>
+        {
+            check();
+            var report = AtariFirmwareUsb.Read(card.Root, cancel, out _);
+            if (report == null || !report.Live || !report.Matches(option))
+                throw new IOException("Prepare the current firmware with Review & Prepare first, then reconnect and try again.");
+            A8SupportCapture.SaveTicket(directory, ticket);
+            A8SupportCapture.Arm(card.Root, ticket, check);
+        }, cancel);
+    }
+
+    /// <summary>
+    /// Checks the captured report against this card's session, saves it beside the ticket, then
+    /// turns capture off. The original report stays on the cartridge.
+    /// </summary>
+    internal async Task<string> ReadSupportReportAsync(string device, CardTarget card, string directory, Action verify, CancellationToken cancel)
+    {
+        var check = SupportCaptureCheck(device, card, verify);
+        var ticket = A8SupportCapture.LoadTicket(directory, card.Identity);
+        var report = await Task.Run(() => A8SupportCapture.Collect(card.Root, ticket, check), cancel);
+        // Saved before disarming, so a failed disarm never loses the collected text.
+        File.WriteAllText(Path.Combine(directory, "support-captures", ticket.Session + ".txt"), report);
+        await Task.Run(() => A8SupportCapture.Disarm(card.Root, check), cancel);
+        return report;
+    }
+
+    /// <summary>
+    /// Turns capture off; existing reports and game files are kept.
+    /// </summary>
+    internal Task ResetSupportReportAsync(string device, CardTarget card, string directory, Action verify, CancellationToken cancel)
+    {
+        var check = SupportCaptureCheck(device, card, verify);
+        return Task.Run(() => A8SupportCapture.Disarm(card.Root, check), cancel);
+    }
+
     internal string PendingSummary(string device)
     {
         var selected = Catalog.Where(title => title.Supports(device) && Settings.Devices[device].SelectedEntries.Contains(title.Id)).ToList();
@@ -1123,7 +1240,7 @@ internal sealed class AppController
     /// <summary>
     /// Files under SYS/ are never treated as firmware payloads, whatever their extension.
     /// </summary>
-    private static bool FirmwarePayload(string path) { return new[] { ".UF2", ".UPD", ".HEX", ".BIN", ".TRH", ".MHU" }.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase) && !path.StartsWith("SYS/", StringComparison.OrdinalIgnoreCase); }
+    internal static bool FirmwarePayload(string path) { return new[] { ".UF2", ".UPD", ".HEX", ".BIN", ".TRH", ".MHU" }.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase) && !path.StartsWith("SYS/", StringComparison.OrdinalIgnoreCase); }
 
     internal static InstallationRecord AdoptDetected(CardScan scan, IEnumerable<TitleDefinition> catalog)
     {

@@ -17,7 +17,7 @@ internal static class AtariUsbStatus
     /// Returns the device instance ID and up to seven of its ancestors, compared
     /// case-insensitively; an ID that cannot be located yields an empty set.
     /// </summary>
-    static HashSet<string> Ancestors(string id)
+    internal static HashSet<string> Ancestors(string id)
     {
         var result=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         if(CM_Locate_DevNodeW(out uint node,id,0)!=0) return result;

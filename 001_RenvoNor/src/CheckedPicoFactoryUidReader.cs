@@ -42,7 +42,7 @@ internal sealed class CheckedPicoFactoryUidReader : IPicoFactoryUidReader
     public async Task<PicoBootselVolume> BindAsync(
         IPicoBootselHost host,
         PicoBootselVolume selected,
-        CancellationToken cancel)
+        CancellationToken cancel = default)
     {
         // Only one query may run per reader; a second concurrent call fails instead of waiting.
         if (Interlocked.Exchange(ref reading, 1) != 0)
@@ -135,7 +135,7 @@ internal static class PicoFactoryIdentityFlow
         bool consent,
         CancellationToken cancel = default)
     {
-        if (session.Step != PicoFactoryStep.Start || !consent)
+        if (session.Step != PicoFactoryStep.ChooseBoard || !consent)
             throw new InvalidOperationException("Confirm the erase warning and select the correct BOOTSEL board first.");
         var bound = await Bind(session, host, reader, selected, cancel).ConfigureAwait(false);
         session.BeginErase(bound, consent);

@@ -422,7 +422,7 @@ internal static class DesktopChecks {
         foreach (var title in catalogs) {
             string target = title.Id == "rad-sidewinder" ? "rad" : "teensy";
             var expectedPath = GameSearchCatalog.SidewinderOutputPath(title, target);
-            var rule = GameSearchCatalog.SidewinderOriginalRule(title, target);
+            var originalRule = GameSearchCatalog.SidewinderOriginalRule(title, target);
             var firmware = EmbeddedCatalog.Firmware().Where(option => option.Entries.Contains(title.Id)).ToArray();
             // If any offering firmware is a successor version, every option must pass the
             // successor test; otherwise each option must match the single pinned profile.
@@ -440,7 +440,7 @@ internal static class DesktopChecks {
                 (target != "rad" || !sysBoot || option.FirmwareBuild == radBuild) &&
                 (target != "teensy" || option.FirmwareBuild == "6e0e1e2c403b5f21f8b8483f88ea9cedbfc04bd089aa291de2102388a0362ca1") : QualifiedSidewinderSuccessor(option))),
                 "Only the qualified device firmware profile may offer the Sidewinder package.");
-            var file = rule.QualifiedFiles.Single();
+            var file = originalRule.QualifiedFiles.Single();
             Require(file.Bytes == 901_120L && file.Hash == "e27fcaeb51a2d333d5de183a8758a1c776177c096d8abb415b604bb8a7494e2d" &&
                     AppController.InstallPath(target, title, expectedPath) == expectedPath,
                 "Sidewinder must use the qualified original ADF and its managed installation path.");
@@ -569,7 +569,7 @@ internal static class DesktopChecks {
     // A deliberate empty selection is retained per device and is not replaced by the full discovery list.
     static void VerifySelectionPersistence(string root) {
         foreach (var device in DeviceBackends.Devices) {
-            var controller = new AppController(autoDetect: true);
+            var controller = new AppController(preview: true);
             // Takes up to two titles per device; the steps below index [0] and [1], so each device
             // needs at least two titles.
             var available = controller.Catalog.Where(title => title.Supports(device)).Take(2).ToArray();
@@ -585,7 +585,7 @@ internal static class DesktopChecks {
             string path = Path.Combine(root, "selection-" + device + ".json");
             SettingsStore.Save(path, controller.Settings);
 
-            var reopened = new AppController(autoDetect: true);
+            var reopened = new AppController(preview: true);
             // Only the device states are loaded from disk, simulating a restart that has the saved
             // profile but a fresh controller.
             reopened.Settings.Devices = SettingsStore.Load(path).Devices;
@@ -608,7 +608,7 @@ internal static class DesktopChecks {
             // Explicit inclusion after restart removes only the selected game's durable exclusion.
             reopened.SetSelected(device, available[0].Id, true);
             SettingsStore.Save(path, reopened.Settings);
-            var restarted = new AppController(autoDetect: true);
+            var restarted = new AppController(preview: true);
             restarted.Settings.Devices = SettingsStore.Load(path).Devices;
             restarted.Scans[device] = scan;
             restarted.ApplyDetectedSelections(device, scan);

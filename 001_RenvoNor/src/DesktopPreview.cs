@@ -14,6 +14,7 @@ using Avalonia.VisualTree;
 using JalveTo.DesktopLibrary;
 using System.Globalization;
 using System.Text.Json;
+using Path = System.IO.Path;
 
 namespace RenvoNor;
 
@@ -93,7 +94,7 @@ internal static class DesktopPreview
             if (!BootselGuide.AppliesTo(device)) throw new ArgumentException("Choose a Pico device for factory setup.");
             return PicoFactoryPreview.Render(output, device, width, height);
         }
-        var window = new DesktopWindow(renderHeadlessView: true)
+        var window = new DesktopWindow(preview: true)
         {
             Width = width,
             Height = height,

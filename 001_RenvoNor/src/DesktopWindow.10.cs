@@ -102,7 +102,7 @@ sealed partial class DesktopWindow : Window
             token.ThrowIfCancellationRequested();
             // The scan must target the selected device, and the scripted cards must contain the
             // target's root and identity.
-            DesktopWindow.aiu(selectedDevice == deviceScope.device &&
+            Expect(selectedDevice == deviceScope.device &&
                 cards.Any(matchesTarget ?? (matchesTarget = card => card.Root == target.Root && card.Identity == target.Identity)),
                 "Scan the freshly selected normal-storage device.");
             if (mode == "cancel")
@@ -234,6 +234,8 @@ sealed partial class DesktopWindow : Window
         }
     }
 
+    // Nothing references SupportReportsDialogState; ShowAutomaticSupportReportsAsync is the reports dialog in use.
+#if UNREFERENCED_DESKTOP_HELPERS
     sealed class SupportReportsDialogState
     {
         public bool busy;
@@ -294,6 +296,7 @@ sealed partial class DesktopWindow : Window
             dialog.Close();
         }
     }
+#endif
 
     sealed class WindowEvents
     {
@@ -405,9 +408,9 @@ sealed partial class DesktopWindow : Window
         internal bool IncludeFile(BundleFile file)
         {
             // Desktop-only files count only when desktop files are included; other files count
-            // unless the estimate is library-only or the destination is excluded by aib. Device
+            // unless the estimate is library-only or the destination is a firmware payload. Device
             // information files never count.
-            return (file.DesktopOnly ? includeDesktop : !libraryOnly && !DesktopWindow.aib(file.Destination)) &&
+            return (file.DesktopOnly ? includeDesktop : !libraryOnly && !AppController.FirmwarePayload(file.Destination)) &&
                 !AppController.DeviceInformationFile(file.Destination);
         }
 

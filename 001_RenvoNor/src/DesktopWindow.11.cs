@@ -24,7 +24,7 @@ using SystemWatcher = System.IO.FileSystemWatcher;
 
 internal sealed partial class DesktopWindow : Window
 {
- private async void OnAction(LibraryAction action)
+ private async void HandleLibraryAction(LibraryAction action)
  {
  try
  {
@@ -152,8 +152,8 @@ internal sealed partial class DesktopWindow : Window
  /// <summary>
  /// Runs at most one operation at a time; a second call returns at once while one is active.
  /// </summary>
- private async Task RunOperationAsync(PreparationRun? run,
- Func<CancellationToken, Task> action)
+ private async Task WorkAsync(Func<CancellationToken, Task> action,
+ PreparationRun? run = null)
  {
  if (operation is not null)
  return;

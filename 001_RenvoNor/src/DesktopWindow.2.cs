@@ -340,7 +340,7 @@ sealed partial class DesktopWindow : Window
         progressValue = value is null ? null : Math.Clamp(value.Value, 0, 100);
         RenderLibrary();
     }
-    private void Report(string message, int? value)
+    private void Report(string message, int? value = null)
     {
         Report(operationEpoch, message, value);
     }

@@ -278,7 +278,7 @@ internal sealed partial class DesktopWindow : Window
             // Desktop-only files follow the desktop choice. The other firmware files count only
             // when firmware setup runs and they do not go to a slot destination. Device
             // information files never count.
-            estimatedSystemRows.AddRange(firmware.Files.Where(file => (file.DesktopOnly ? includeDesktop : !libraryOnly && !SlotDestination(file.Destination)) &&
+            estimatedSystemRows.AddRange(firmware.Files.Where(file => (file.DesktopOnly ? includeDesktop : !libraryOnly && !AppController.FirmwarePayload(file.Destination)) &&
                 !AppController.DeviceInformationFile(file.Destination)));
             if (!libraryOnly)
             {

@@ -136,6 +136,8 @@ sealed partial class DesktopWindow : Window
     /// more than one title.
     /// </summary>
     TitleDefinition Offered(string id) => controller.Catalog.Single(title => title.Id == id && title.Supports(Device));
+    /// <summary>The active tab lists the titles that support the current device.</summary>
+    bool IncludedTitle(TitleDefinition title) => title.Supports(Device);
     string PendingSource(string device, string id) => pendingSources.TryGetValue(SourceKey(device, id), out string? value) ? value : "";
     /// <summary>
     /// A check counts only while the remembered source still equals the path that was checked.
@@ -279,17 +281,8 @@ sealed partial class DesktopWindow : Window
         FirmwareOption? option = firmware.SelectedItem as FirmwareOption;
         bool includeDesktop = controller.IncludeDesktopForPreparation(device, option);
         string release = DesktopUpdateService.CurrentVersion.ToString(3);
-        // The size shown is the mean over sizes, as in "3 sizes · X each", where X is the total
-        // bytes divided by 3.
         LibraryCard[] cards = controller.Catalog.Where(IncludedTitle).OrderBy(FeaturedRank).ThenBy(title => title.Title, StringComparer.OrdinalIgnoreCase)
-            .Select(title => new LibraryCard(title.Id, title.Title, title.Category, title.Sizes.Length > 0
-                ? $"{title.Sizes.Length} sizes · {FormatBytes(title.Sizes.Sum(size => size.Bytes) / title.Sizes.Length)} each"
-                : "Included", Artwork(title), MediaKind(title),
-                inclusionProvider!(device, title.Id),
-                sourceProvider!(device, title.Id),
-                statusProvider!(device, title.Id),
-                sourcesProvider!(device, title.Id),
-                changeSourceCommand, checkSourceCommand, removeGameCommand, sourceCallbackParameter)).ToArray();
+            .Select(title => Card(device, title, state, includeDesktop, option, release)).ToArray();
         CardScan? scan = controller.ScanFor(device);
         LibraryState = new()
         {

@@ -296,7 +296,7 @@ internal sealed partial class DesktopWindow : Window
 			title.SourceKind == "none" ? "This title is included with Power Engine." : "Use Change game files in the details to choose another copy, then choose Check files. Your previous files remain remembered until the new choice passes.") +
 			(title.RequiresDesktop ? (AppController.HasMatchedAtariDesktop(firmware.SelectedItem as FirmwareOption) ? "\n\nThis title requires HamsterOS. Restore HAMSTEROS.MPE if you previously opted out." :
 				"\n\nEnable HamsterOS in Cartridge & firmware options for this title.") : ""),
-			("Supported game editions", "https://vendor.example/support/game-compilers#mpe-setup"));
+			[("Supported game editions", "https://vendor.example/support/game-compilers#mpe-setup")]);
 		internal void AssertLibraryPreviewIdle()
 		{
 			// These preview assertions require that no check, operation, scan or storage-space
@@ -441,17 +441,17 @@ internal sealed partial class DesktopWindow : Window
 				"1. Back up important files and save frequently.\n2. Follow the on-device guidance.\n3. Install Firmware and choose Bootsel or Firmware upload before choosing New edition.\n4. Enable and install the optional C128 drivers only when you need ROM/SD support.\n5. Add only original supported files you own.\n6. Check files only when you ask; unchanged files remain current.\n7. Prepare the library.\n8. Complete disk transfers on Atari 8-bit before moving the cartridge.\n9. Prepare changed games again; the old storage remains current until switchover.\n10. Choose the game from Pico. Wait for its loading beep; game startup can continue after it ends."));
 			Help("Firmware Setup…", ShowPicoFactorySetupAsync);
 			if (CanOfferDuoPeerRepair()) Help("Repair Library B (keep files)…", ShowDuoPeerRepairAsync);
-			Help("PiCOLECO mouse & SGM support…", () => DesktopInfo.ShowPicolecoHamNetInfoAsync(this));
-			if (BootselGuide.AppliesTo(Device)) Help("What is BOOTSEL? See the button…", () => DesktopInfo.ShowBootselHelpAsync(this));
+			Help("PiCOLECO mouse & SGM support…", () => DesktopInfo.ShowTextAsync(this, "PiCOLECO mouse & SGM support", DesktopInfo.PiColecoMouseAndSgmHelp, [("Mouse connection photos", DesktopInfo.PiColecoMousePhotosUrl), ("View the mouse adapter", DesktopInfo.PiColecoMouseAdapterUrl)]));
+			if (BootselGuide.AppliesTo(Device)) Help("What is BOOTSEL? See the button…", () => BootselGuide.ShowAsync(this, Device, firmware.SelectedItem as FirmwareOption));
 			Help("Cartridge & firmware options…", ShowOptionsAsync);
 			if (OperatingSystem.IsWindows()) Help("Reclaim Cartridge Space…", ReclaimAsync);
 			Help("Prepare in a Folder…", ExportAsync);
 			Help("Open Storage", OpenStorageAsync);
 			Help("Activity Log…", ShowActivityLogAsync);
 			Help("Firmware Support Reports…", ShowSupportCaptureAsync);
-			Help("Report Bug…", () => DesktopInfo.ShowBugReportAsync(this));
-			Help("Support JalveTo", () => DesktopInfo.ShowSupportPageAsync(this, "https://www.patreon.com/c/examplecreator"));
-			Help("About Power Engine…", () => { DesktopInfo.ShowAbout(this); return Task.CompletedTask; });
+			Help("Report Bug…", () => DesktopInfo.OpenLinkAsync(this, DesktopInfo.BugReportUrl));
+			Help("Support JalveTo", () => DesktopInfo.OpenLinkAsync(this, "https://www.patreon.com/c/examplecreator"));
+			Help("About Power Engine…", ShowProductAboutAsync);
 			Help("Close", () => Task.CompletedTask);
 			dialog.Content = panel;
 			await dialog.ShowDialog(this);

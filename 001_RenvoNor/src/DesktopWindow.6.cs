@@ -288,7 +288,7 @@ sealed partial class DesktopWindow : Window
         // Snapshot of the firmware choice. If it differs by the time work runs, the check stops
         // before anything is changed.
         var checkedFirmware = controller.Settings.Devices[device].FirmwareId;
-        PreparationConfirmation decision = null;
+        AtariPreparationDecision decision = null;
 
         await WorkAsync(async workToken => 
         { 
@@ -339,41 +339,8 @@ sealed partial class DesktopWindow : Window
             await BootselGuide.ShowFirmwareSetupAsync(this, device, option);
             return;
         }
-        await WorkAsync(async token =>
-        {
-            SetStatus("Installing Duo firmware…");
-            var progress = new Progress<ProgressReport>(p =>
-                Dispatcher.UIThread.Post(() => { SetStatus(p.Message); if (p.HasCurrent) SetTotalProgress(p.CurrentIndex, p.Count); }));
-            // Stores and confirms the chosen firmware before flashing, so the update installs this
-            // option.
-            controller.Settings.Devices[device].FirmwareId = option.Id;
-            MarkFirmwareChoiceConfirmed(device, option.Id);
-            var first = await controller.UpdateFirmwareAsync(device, progress, token);
-            if (first.Success)
-            {
-                activity.Append(first.Message).Append(" ");
-                SetStatus("Verifying installed firmware…");
-            }
-            else if (first.Partial)
-            {
-                activity.Append("No complete firmware can start until this flash is retried. ");
-                SetStatus("Please retry this exact firmware…");
-                await controller.RetryExactFirmwareAsync(device, first.ExactResume, progress, token);
-            }
-            else throw new InvalidOperationException(first.Message);
-            if (DeviceBackends.IsAtariDuo(device))
-            {
-                // Duo setup also checks the installed firmware selection before the choice is
-                // confirmed without an option ID.
-                await controller.VerifyInstalledFirmwareSelectionAsync(device, token);
-                MarkFirmwareChoiceConfirmed(device);
-            }
-            // The refresh and rescan run on the UI thread because they update storage controls.
-            await Dispatcher.UIThread.InvokeAsync(async () =>
-            {
-                await RefreshStorageAsync(token);
-                await ScanStorageAsync();
-            });
-        });
+        // Pico devices get the factory wizard: it erases each board and sends the matching
+        // factory firmware from the payload's BootselInstaller.
+        await WorkAsync(token => new gm { bvm = this, device = device, option = option }.RunFactorySetupAsync(token));
     }
 }

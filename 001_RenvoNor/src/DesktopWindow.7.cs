@@ -171,6 +171,12 @@ internal sealed partial class DesktopWindow : Window
         Directory.Delete(root, true);
     }
 
+    /// <summary>Fails the preparation self-check with the given message when the expectation does not hold.</summary>
+    private static void Expect(bool condition, string message)
+    {
+        if (!condition) throw new InvalidDataException(message);
+    }
+
     private static void VerifyAtariPreparationGuards(string root)
     {
         void Complete(Task task)

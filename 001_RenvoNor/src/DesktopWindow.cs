@@ -112,7 +112,7 @@ internal sealed partial class DesktopWindow : Window
     /// <summary>
     /// All of these maps use ordinal keys, so ids and source keys are matched case-sensitively.
     /// </summary>
-    private readonly Dictionary<string, (string Name, long Length)> checkedOptionalSizes = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (string Source, long Bytes)> checkedOptionalSizes = new(StringComparer.Ordinal);
     private readonly Dictionary<string, string> pendingSources = new(StringComparer.Ordinal);
     private readonly Dictionary<string, string> checkedSources = new(StringComparer.Ordinal);
     private readonly Dictionary<string, string> sourceCheckErrors = new(StringComparer.Ordinal);

@@ -118,6 +118,7 @@ static class EmbeddedCatalog {
                 option.FirmwareVersion = Json.Text(row, "firmwareVersion");
                 option.FirmwareBuild = Json.Text(row, "firmwareBuild");
                 option.PeerBuild = Json.Text(row, "peerBuild");
+                if (row.TryGetValue("peerRelease", out object rawPeer) && rawPeer is Dictionary<string, object> peer) option.PeerRelease = new PeerFirmwareRelease { SourceSha256 = Json.Text(peer, "sourceSha256") };
                 option.DesktopVersion = Json.Text(row, "desktopVersion");
                 option.DesktopBuild = Json.Text(row, "desktopBuild");
                 option.DesktopArchitecture = Json.Text(row, "desktopArchitecture");

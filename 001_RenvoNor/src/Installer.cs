@@ -29,6 +29,14 @@ internal static class BootselGuide
 
     internal static bool AppliesTo(string device) => DeviceBackends.IsPico(device);
     /// <summary>
+    /// True for a report read live over USB from an identified Atari cartridge whose firmware (and
+    /// Duo peer) is settled: its running state is known without reading the card again.
+    /// </summary>
+    internal static bool Preparationless(FirmwareReport? report) =>
+        AppController.IdentifiedAtariTarget(report).Length > 0 &&
+        report!.Get("RecoveryState") is "ready" or "normal" or "committed" &&
+        (report.Get("Platform") != "a8duo" || report.Get("PeerState") is "ready" or "normal" or "committed");
+    /// <summary>
     /// Any device not listed throws, so callers should check AppliesTo first.
     /// </summary>
     internal static string FilesFor(string device) => device switch
@@ -154,7 +162,7 @@ internal static class BootselGuide
         return (AppliesTo(device)
             ? ShowAsync(owner, device, option)
             : DesktopInfo.ShowTextAsync(owner, "Firmware setup", DesktopInfo.SetupInstructions(option),
-                ("Setup & editions", "https://vendor.example/support/game-compilers#mpe-setup")));
+                [("Setup & editions", "https://vendor.example/support/game-compilers#mpe-setup")]));
     }
 }
 

@@ -27,6 +27,10 @@ sealed class FirmwareOption
  public string[] BuiltInEntries=new string[0];
  public List<BundleFile> RetiredFiles=new();
  public List<BundleFile> Files=new();
+ /// <summary>
+ /// The Duo peer (Library B) release, for a8duo packages that name one; null otherwise.
+ /// </summary>
+ public PeerFirmwareRelease? PeerRelease;
 
  /// <summary>Returns the member of the Atari combined archive for a file, or null.</summary>
  internal string? AtariArchiveMember(BundleFile file)
@@ -46,6 +50,11 @@ sealed class FirmwareOption
   "a8duo"=>"PicoDuo (32 MB) — "+Title,
   _=>Title
  };
+}
+/// <summary>The source the Duo peer firmware of a package was built from.</summary>
+sealed class PeerFirmwareRelease
+{
+ public string SourceSha256="";
 }
 /// <summary>
 /// A byte range inside a bundle file, with the SHA-256 expected for that range.

@@ -349,6 +349,64 @@ namespace RenvoNor
             stream.Write(uf2);
             stream.Flush(true);
         }
+
+        /// <summary>
+        /// Windows reports this volume change (ERROR_FILE_INVALID) when the drive goes away under
+        /// an open file, as it does when the A5200Pico reboots on its last UF2 block.
+        /// </summary>
+        private const int FileInvalid = unchecked((int)0x800703EE);
+
+        /// <summary>
+        /// Checks and opens the output as CopyBound does, but writes the A5200Pico image through
+        /// WriteA5200FactoryFirmware so an error on the final block can be told from an early one.
+        /// </summary>
+        public void CopyA5200FactoryFirmware(PicoBootselVolume volume, byte[] uf2, string destination)
+        {
+            if (volume == null || volume.BoardId != Board || !Regex.IsMatch(destination ?? "", "\\A[A-Za-z0-9_.-]+\\.uf2\\z", RegexOptions.IgnoreCase))
+                throw new IOException("A matching BOOTSEL board and UF2 file are required.");
+            if (uf2 == null || uf2.Length == 0 || uf2.Length % 512 != 0) throw new IOException("The firmware UF2 has an invalid length.");
+            var current = Inspect(volume.Root);
+            if (current.Identity != volume.Identity || current.BoardId != volume.BoardId)
+                throw new IOException("The BOOTSEL board changed. Select the intended board again.");
+            // No buffer, so each write reaches the volume when it is made and closing the handle
+            // after a failed final block has nothing left to write.
+            using var stream = new FileStream(FileIntegrity.ChildPath(current.Root, destination),
+                FileMode.CreateNew, FileAccess.Write, FileShare.None, 0, FileOptions.WriteThrough);
+            WriteA5200FactoryFirmware(stream, uf2, () => stream.Flush(true));
+        }
+
+        /// <summary>
+        /// Writes every block but the last, flushes, then writes and flushes the last block on its
+        /// own. Errors up to the prefix flush stay as they are. A volume change on the last block
+        /// becomes PicoBootselFinalWriteUnconfirmedException, since the board may have rebooted
+        /// into the new firmware; any other error on it stays a failure.
+        /// </summary>
+        internal static void WriteA5200FactoryFirmware(Stream output, byte[] image, Action flush)
+        {
+            var final = image.Length - 512;
+            output.Write(image.AsSpan(0, final));
+            flush();
+            try
+            {
+                output.Write(image.AsSpan(final));
+                flush();
+            }
+            catch (IOException exception) when (exception.HResult == FileInvalid)
+            {
+                throw new PicoBootselFinalWriteUnconfirmedException(
+                    "The A5200Pico's final UF2 block could not be confirmed because its drive changed as it restarted.", exception);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The last UF2 block's write or flush failed because the BOOTSEL volume changed; whether the
+    /// board received the whole image is unconfirmed. It derives from IOException so callers that
+    /// do not expect it treat it as a failed write.
+    /// </summary>
+    internal sealed class PicoBootselFinalWriteUnconfirmedException : IOException
+    {
+        internal PicoBootselFinalWriteUnconfirmedException(string message, Exception inner) : base(message, inner) { }
     }
 
     internal static class PicoBootselHostChecks

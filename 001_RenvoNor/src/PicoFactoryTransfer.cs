@@ -74,6 +74,17 @@ internal static class PicoFactoryTransfer
         }
         if (!absent && finalWrite is not null) throw new IOException("The A5200Pico is still in BOOTSEL after the final write failed. The firmware transfer is unconfirmed.", finalWrite);
         if (!absent) throw new IOException("BOOTSEL did not disconnect after the file was sent. This step is unconfirmed. Check the board and restart setup.");
-        return finalWrite is null ? PicoFactoryTransferResult.Confirmed : PicoFactoryTransferResult.ConfirmedAfterFinalTransportFailure;
+        return finalWrite is null ? PicoFactoryTransferResult.Sent : PicoFactoryTransferResult.VerifyRunningFirmware;
     }
+}
+
+/// <summary>
+/// Sent: the UF2 was written and the BOOTSEL drive was seen to disappear. VerifyRunningFirmware:
+/// the A5200Pico's final block failed as the board rebooted, then the drive disappeared, so only
+/// the running firmware on normal storage can tell whether the image was taken.
+/// </summary>
+internal enum PicoFactoryTransferResult
+{
+    Sent,
+    VerifyRunningFirmware
 }

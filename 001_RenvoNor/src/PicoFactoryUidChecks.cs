@@ -97,12 +97,12 @@ internal static class PicoFactoryUidChecks
         // Creating the reader and the session must not fetch the tool or touch the device. Work
         // starts only after consent.
         True(toolCalls == 0 && runner.Calls == 0 && host.Queries == 0, "Constructing factory setup queried/downloaded a tool.");
-        await FailAsync(() => PicoFactoryIdentityFlow.BeginEraseAsync(session, host, reader, host.Current, confirm: false), "Consent was bypassed.");
+        await FailAsync(() => PicoFactoryIdentityFlow.BeginEraseAsync(session, host, reader, host.Current, consent: false), "Consent was bypassed.");
         True(toolCalls == 0 && runner.Calls == 0 && host.Queries == 0 && host.Copies == 0, "Declined erase still accessed the reader/device.");
 
         async Task First()
         {
-            var erase = await PicoFactoryIdentityFlow.BeginEraseAsync(session, host, reader, host.Current);
+            var erase = await PicoFactoryIdentityFlow.BeginEraseAsync(session, host, reader, host.Current, true);
             erase = await PicoFactoryIdentityFlow.BeforeCopyAsync(session, host, reader, erase);
             PicoFactoryIdentityFlow.TransferHost(session, host, reader).Copy(erase, new byte[512], "ERASE.uf2");
             session.EraserDisconnected();
@@ -121,7 +121,7 @@ internal static class PicoFactoryUidChecks
         host.Current = Volume(rom: "RP2040:DIFFERENTROM");
         // Same flash UID under a different ROM identity: the completed board has to be refused
         // again, with no extra copy and no state change.
-        await FailAsync(() => PicoFactoryIdentityFlow.BeginEraseAsync(session, host, reader, host.Current), "The same flash UID was admitted again under a changed ROM identity.");
+        await FailAsync(() => PicoFactoryIdentityFlow.BeginEraseAsync(session, host, reader, host.Current, true), "The same flash UID was admitted again under a changed ROM identity.");
         True(host.Copies == copies && session.Step == PicoFactoryStep.ChooseBoard, "Duplicate UID admission advanced or erased a completed board.");
         host.Current = Volume();
         runner.Uid = B;
@@ -143,7 +143,7 @@ internal static class PicoFactoryUidChecks
             host.Uid = () => runner.Uid;
             session = Session();
             reader = new CheckedPicoFactoryUidReader("unused", null, runner, _ => Task.FromResult(FakeTool()));
-            await PicoFactoryIdentityFlow.BeginEraseAsync(session, host, reader, host.Current);
+            await PicoFactoryIdentityFlow.BeginEraseAsync(session, host, reader, host.Current, true);
             session.EraserDisconnected();
             await PicoFactoryIdentityFlow.ConfirmReturnAsync(session, host, reader, host.Current);
             await PicoFactoryIdentityFlow.BeginFirmwareAsync(session, host, reader, host.Current);
@@ -181,7 +181,7 @@ internal static class PicoFactoryUidChecks
             runner = new FakeRunner { Uid = A };
             reader = new CheckedPicoFactoryUidReader("unused", null, runner, _ => Task.FromResult(FakeTool()));
             session = Session();
-            await PicoFactoryIdentityFlow.BeginEraseAsync(session, host, reader, host.Current);
+            await PicoFactoryIdentityFlow.BeginEraseAsync(session, host, reader, host.Current, true);
             session.EraserDisconnected();
             await PicoFactoryIdentityFlow.ConfirmReturnAsync(session, host, reader, host.Current);
             if (lateSwap) await PicoFactoryIdentityFlow.BeginFirmwareAsync(session, host, reader, host.Current);
@@ -195,7 +195,7 @@ internal static class PicoFactoryUidChecks
         host = new FakeHost(); runner = new FakeRunner { Uid = A };
         reader = new CheckedPicoFactoryUidReader("unused", null, runner, _ => Task.FromResult(FakeTool()));
         session = Session();
-        await PicoFactoryIdentityFlow.BeginEraseAsync(session, host, reader, host.Current);
+        await PicoFactoryIdentityFlow.BeginEraseAsync(session, host, reader, host.Current, true);
         session.EraserDisconnected(); runner.Uid = B;
         // After the erase, a different UID reconnecting must not stand in for the erased board,
         // and the step stays at Erasing.
@@ -207,7 +207,7 @@ internal static class PicoFactoryUidChecks
             host = new FakeHost(); runner = new FakeRunner { Uid = uid };
             session = Session();
             reader = new CheckedPicoFactoryUidReader("unused", null, runner, _ => Task.FromResult(FakeTool()));
-            await FailAsync(() => PicoFactoryIdentityFlow.BeginEraseAsync(session, host, reader, host.Current), "An invalid UID started erasing.");
+            await FailAsync(() => PicoFactoryIdentityFlow.BeginEraseAsync(session, host, reader, host.Current, true), "An invalid UID started erasing.");
             True(session.Step == PicoFactoryStep.ChooseBoard && host.Copies == 0, "An invalid UID advanced setup.");
         }
         host = new FakeHost { Multiple = true }; runner = new FakeRunner { Uid = A }; toolCalls = 0;
@@ -225,7 +225,7 @@ internal static class PicoFactoryUidChecks
         host = new FakeHost(); runner = new FakeRunner { Uid = A, Fail = true };
         reader = new CheckedPicoFactoryUidReader("unused", null, runner, _ => Task.FromResult(FakeTool()));
         session = Session();
-        await FailAsync(() => PicoFactoryIdentityFlow.BeginEraseAsync(session, host, reader, host.Current), "A failed identity query started erasing.");
+        await FailAsync(() => PicoFactoryIdentityFlow.BeginEraseAsync(session, host, reader, host.Current, true), "A failed identity query started erasing.");
         True(host.Copies == 0 && session.Step == PicoFactoryStep.ChooseBoard, "A failed reader advanced factory state.");
 
         using (var canceled = new CancellationTokenSource())
@@ -257,7 +257,7 @@ internal static class PicoFactoryUidChecks
             // A non-Duo device gets the host instance back unchanged, with no identity-binding
             // wrapper.
             True(PicoFactoryIdentityFlow.TransferHost(other, otherHost, forbidden) == otherHost, "A non-Duo copy was wrapped by the new identity flow.");
-            await PicoFactoryIdentityFlow.BeginEraseAsync(other, otherHost, forbidden, otherVolume);
+            await PicoFactoryIdentityFlow.BeginEraseAsync(other, otherHost, forbidden, otherVolume, true);
             await PicoFactoryIdentityFlow.BeforeCopyAsync(other, otherHost, forbidden, otherVolume);
             other.EraserDisconnected();
             await PicoFactoryIdentityFlow.ConfirmReturnAsync(other, otherHost, forbidden, otherVolume);

@@ -149,7 +149,7 @@ internal sealed partial class DesktopWindow : Window
                 // Every visible card must map to a catalog title that supports the tab's target,
                 // and its subtitle must use that target's label.
                 AssertDesktop(window.LibraryState.ActiveTargetId == LibraryTargetId(target.Key) && window.LibraryState.Games.Count == target.Value &&
-                              window.LibraryState.Games.All(card => window.controller.Catalog.Any(title => title.Id == card.Id && title.Supports(target.Key) && LibrarySummary.TargetLabel(title, target.Key) == card.Subtitle)),
+                              window.LibraryState.Games.All(card => window.controller.Catalog.Any(title => title.Id == card.Id && title.Supports(target.Key) && LibrarySummary.For(title, target.Key) == card.Subtitle)),
                               "Target tabs must list only their qualified offerings while Solo and Duo share one header.");
                 if (target.Key == "rad")
                     AssertDesktop(window.LibraryState.LibrarySubtitle == "For RAD with Pi 3A, Pi 3B or Pi Zero 2 W and SD card" &&
@@ -160,7 +160,7 @@ internal sealed partial class DesktopWindow : Window
                 // both the colour and missing-original images must resolve.
                 foreach (var card in window.LibraryState.Games.Where(card => card.Id == "ti99-kq2" || card.Id == "ti99-sq2" ||
                     (card.Id is "ti99-monkey" or "ti99-segatrio" or "picoleco-segatrio"
-                        && LibrarySummary.TargetCategory(window.controller.Catalog.Single(title => title.Id == card.Id), target.Key) == "SegaTrio")))
+                        && window.controller.Catalog.Single(title => title.Id == card.Id).Category == "SegaTrio")))
                     AssertDesktop(LibraryArtwork.Get(card.ArtworkKey, false) != null && LibraryArtwork.Get(card.ArtworkKey, true) != null,
                         "Each selected game card must resolve its explicit screenshot in colour and missing-original states: " + target.Key + "/" + card.Id + " (" + card.ArtworkKey + ").");
             }
@@ -287,6 +287,15 @@ internal sealed partial class DesktopWindow : Window
             // 4097 bytes is one byte over 4096. The later assertion expects an 8192-byte increase,
             // so a single card rounds up to two 4 KiB allocation units.
             var estimatedCards = new[] { new LibraryCard { Id = atariTitle.Id, Included = true, EstimatedBytes = 4097 } };
+            // The one-card estimate must include the desktop exactly when desktop bytes are expected,
+            // cover them, and say why in its note.
+            void VerifyAtariEstimate(long expectedDesktopBytes, string note)
+            {
+                var estimate = window.EstimateStorage(estimatedCards, "a8duo");
+                AssertDesktop(window.controller.IncludeDesktopForPreparation("a8duo", selectedFirmware) == expectedDesktopBytes > 0 &&
+                              estimate.EstimatedWriteBytes >= expectedDesktopBytes && estimate.Note.Contains(note),
+                              "The Atari estimate must count " + expectedDesktopBytes + " desktop bytes and say: " + note);
+            }
             AssertDesktop(desktopBytes > 0, "The Atari desktop must contribute a real storage estimate.");
             // Firmware with a matched Atari desktop makes HamsterOS required. Older packages
             // instead show an optional checkbox, which the else branch covers.
@@ -391,7 +400,7 @@ internal sealed partial class DesktopWindow : Window
             window.controller.Scans["kff2"] = cachedScan;
             // Exactly one selectable kff2 firmware option with built-in entries is expected here;
             // Single throws if there are none or several.
-            var option = window.controller.GetFirmwareOptions("kff2").Single(item => item.Selectable && item.BuiltInEntries.Length > 0);
+            var option = window.controller.GetFirmwareOptions("kff2").Single(item => item.Available && item.BuiltInEntries.Length > 0);
             var verifiedDesktopFile = option.Files.First(file => file.DesktopOnly && Path.GetExtension(file.Destination).Equals(".MPE", StringComparison.OrdinalIgnoreCase));
             string verifiedDesktopPath = FileIntegrity.ChildPath(cardRoot.Root, verifiedDesktopFile.Destination);
             Directory.CreateDirectory(Path.GetDirectoryName(verifiedDesktopPath)!);
@@ -668,5 +677,11 @@ internal sealed partial class DesktopWindow : Window
             }
             AssertDesktop(finished(), "The actual asynchronous cancellation must finish without blocking the UI dispatcher.");
         }
+    }
+
+    /// <summary>Fails the layout self-check with the given message when the condition does not hold.</summary>
+    private static void AssertDesktop(bool condition, string message)
+    {
+        if (!condition) throw new InvalidDataException(message);
     }
 }

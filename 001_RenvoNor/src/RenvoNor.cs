@@ -58,6 +58,7 @@ namespace RenvoNor
     {
         ChooseBoard,
         Erasing,
+        AwaitingEraseReturn,
         ChooseErasedBoard,
         Installing,
         Complete
