@@ -48,7 +48,7 @@ internal sealed class NativeAtariFirmwareUsbHost : IAtariFirmwareUsbHost
         var endpoint = ParseMacUsbTree(Command("/usr/sbin/ioreg", "-a", "-p", "IOService", "-r", "-c", "IOUSBHostDevice", "-l"),
             info.GetValueOrDefault("DeviceIdentifier"), null);
         if (endpoint is null) return null;
-        endpoint.VolumeDisks[root] = info.GetValueOrDefault("ParentWholeDisk") is { Length: > 0 } whole ? whole : endpoint.Disks[0];
+        endpoint.VolumeDisks[root] = info.GetValueOrDefault("ParentWholeDisk") is { Length: > 0 } whole ? whole : endpoint.Disks.FirstOrDefault() ?? info.GetValueOrDefault("DeviceIdentifier");
         endpoint.Volumes.Add(CardDiscovery.DescribeMacVolume(root, info));
         return endpoint;
     }
@@ -138,7 +138,7 @@ internal sealed class NativeAtariFirmwareUsbHost : IAtariFirmwareUsbHost
             endpoint.Disks.Add(disk); endpoint.VolumeDisks[root] = disk;
         }
         else throw new IOException(Unsupported);
-        CardDiscovery.Verify(target.Root, target.Identity, A5200PicoSupport.Device);
+        CardDiscovery.Verify(target.Root, target.Identity);
         endpoint.Volumes.Add(target);
         return endpoint;
     }

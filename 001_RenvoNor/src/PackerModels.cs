@@ -44,10 +44,11 @@ sealed class FirmwareOption
  }
  /// <summary>True for the root firmware update file.</summary>
  internal static bool IsAtariRootUpdate(string destination)=>string.Equals(destination,"FIRMWARE.UPD",StringComparison.OrdinalIgnoreCase)||string.Equals(destination,"Firmware/FIRMWARE.UPD",StringComparison.OrdinalIgnoreCase);
+ /// <summary>Atari labels show the version of the firmware the option installs, not its title.</summary>
  public override string ToString()=>Target switch
  {
-  "a8pico"=>"A8PicoCart (Solo) — "+Title,
-  "a8duo"=>"PicoDuo (32 MB) — "+Title,
+  "a8pico"=>"A8PicoCart (Solo) — MPE firmware "+FirmwareVersion,
+  "a8duo"=>"PicoDuo (32 MB) — MPE firmware "+FirmwareVersion,
   _=>Title
  };
 }

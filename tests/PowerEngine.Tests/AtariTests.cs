@@ -9,7 +9,9 @@ namespace PowerEngine.Tests;
 /// Atari cartridges over USB: the self-test and support-capture modes, Confirm BOOTSEL, support
 /// capture and saved reports, and the preparation check. The cartridge is driven through the
 /// program's own seam, AtariFirmwareUsb.Host, by a host that answers the serial INFO request.
+/// The seam is static, so these tests run apart from the other test classes.
 /// </summary>
+[Collection("Atari USB host")]
 public class AtariTests
 {
     const string DeviceId = "0011223344556677";
@@ -38,16 +40,17 @@ public class AtariTests
 
     /// <summary>
     /// A controller whose selected Solo firmware is the earlier qualified release, on a fresh card
-    /// folder, with the test host in place. The host is restored by the caller's finally.
+    /// folder with an identity of its own, with the test host in place. The host is restored by the caller's finally.
     /// </summary>
     static (AppController Controller, CardTarget Card, CartridgeHost Host, FirmwareOption Option) Cartridge(bool duo = false)
     {
         var option = AtariPreparationChecks.Option(duo);
         var controller = new AppController();
         ((List<FirmwareOption>)typeof(AppController).GetField("firmware", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(controller)!).Add(option);
-        var card = new CardTarget { Root = Directory.CreateTempSubdirectory("power-engine-atari-").FullName, Identity = "CAFE0001:16777216", Label = "A8PICO" };
+        var card = new CardTarget { Root = Directory.CreateTempSubdirectory("power-engine-atari-").FullName, Identity = Guid.NewGuid().ToString("N")[..8].ToUpperInvariant() + ":16777216", Label = "A8PICO" };
         var state = controller.Settings.Devices[option.Target];
-        state.CardRoot = card.Root; state.CardIdentity = card.Identity; state.FirmwareId = option.Id;
+        state.CardRoot = card.Root; state.CardIdentity = card.Identity;
+        controller.SelectAtariFirmwareTarget(option.Target, option);
         var host = new CartridgeHost(card) { Reply = AtariPreparationChecks.Reply(option) };
         AtariFirmwareUsb.Host = host;
         return (controller, card, host, option);
@@ -155,7 +158,7 @@ public class AtariTests
             Assert.Equal(AtariPreparationAction.Continue, decision.Action);
             Assert.True(scan.Firmware.Live && scan.Firmware.Matches(option) && scan.LiveAtariIdentity == scan.Firmware);
             Assert.StartsWith("INFO verified", scan.FirmwareUsbDiagnostic);
-            Assert.Empty(controller.Settings.BootselAttestations);
+            Assert.DoesNotContain(controller.Settings.BootselAttestations, row => row.CardIdentity == card.Identity);
 
             host.Reply = OlderReply(option);
             scan = new CardScan { Root = card.Root, Identity = card.Identity };
@@ -280,3 +283,6 @@ public class AtariTests
         finally { AtariFirmwareUsb.Host = original; }
     }
 }
+
+[CollectionDefinition("Atari USB host", DisableParallelization = true)]
+public class AtariUsbHostCollection { }

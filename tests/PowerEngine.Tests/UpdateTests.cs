@@ -16,7 +16,9 @@ namespace PowerEngine.Tests;
 /// <summary>
 /// Application updates: the --verify-update-archive mode, the update check and download through the
 /// service's handler seam (no request leaves the process), and the window's "updates" action.
+/// Console output is captured, so the class shares the "Console" collection with other capturing tests.
 /// </summary>
+[Collection("Console")]
 public class UpdateTests
 {
     /// <summary>A complete win-x64 application archive of version 2.1.5, built by the program's own check fixture.</summary>

@@ -52,6 +52,7 @@ public sealed class LibraryShell : UserControl
     private LibrarySnapshot snapshot = new();
     private string? detailsId;
     private bool reviewing;
+    private bool restoring;
 
     /// <summary>
     /// Raised, on the UI thread and synchronously, for every action the user takes.
@@ -130,7 +131,7 @@ public sealed class LibraryShell : UserControl
     /// </summary>
     public void Show(LibrarySnapshot state)
     {
-        bool samePlatform = state.ActiveTargetId == snapshot.ActiveTargetId;
+        LibrarySnapshot previous = snapshot;
         snapshot = state;
         bool idle = !state.Busy;
         logo.Source = state.Logo;
@@ -141,23 +142,11 @@ public sealed class LibraryShell : UserControl
             ? (object)new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { new TextBlock { Text = "Help", VerticalAlignment = VerticalAlignment.Center }, NewsBadge() } }
             : "Help";
         scan.IsEnabled = updates.IsEnabled = support.IsEnabled = idle;
-
-        tabs.Children.Clear();
-        foreach (LibraryTarget target in state.Targets)
-        {
-            bool active = target.Id == state.ActiveTargetId;
-            var tab = new Button
-            {
-                Content = target.Label, Margin = new Thickness(0, 0, 6, 0), IsEnabled = idle,
-                Background = active ? LibraryTheme.AccentSoft : LibraryTheme.Surface,
-                BorderBrush = active ? LibraryTheme.SelectedLine : LibraryTheme.Line,
-                FontWeight = active ? FontWeight.SemiBold : FontWeight.Normal
-            };
-            AutomationProperties.SetName(tab, target.Label + ", platform");
-            tab.Click += (_, _) => Raise("target", target.Id);
-            tabs.Children.Add(tab);
-        }
-
+        // Tabs and cards are rebuilt only when what they show changed, so status and progress
+        // updates keep the user's focus and scroll position.
+        bool busyChanged = state.Busy != previous.Busy;
+        if (busyChanged || state.ActiveTargetId != previous.ActiveTargetId || !state.Targets.SequenceEqual(previous.Targets) || tabs.Children.Count == 0)
+            RenderTabs();
         librarySubtitle.Text = state.LibrarySubtitle;
         targetNotice.Text = state.TargetNotice;
         targetNotice.IsVisible = state.TargetNotice.Length > 0;
@@ -165,10 +154,12 @@ public sealed class LibraryShell : UserControl
         destinationSubtitle.Text = state.DestinationSubtitle;
         AutomationProperties.SetName(destination, "Storage: " + state.DestinationTitle);
         destination.IsEnabled = options.IsEnabled = idle;
-        RenderCards();
+        bool gamesChanged = busyChanged || !state.Games.SequenceEqual(previous.Games);
+        if (gamesChanged || library.Children.Count == 0) RenderCards();
         if (detailsId is not null)
         {
-            if (samePlatform) RenderDetails(); else CloseDetails();
+            if (state.ActiveTargetId != previous.ActiveTargetId) CloseDetails();
+            else if (gamesChanged) RenderDetails();
         }
 
         status.Text = state.Status;
@@ -379,6 +370,25 @@ public sealed class LibraryShell : UserControl
         finally { reviewing = false; }
     }
 
+    private void RenderTabs()
+    {
+        tabs.Children.Clear();
+        foreach (LibraryTarget target in snapshot.Targets)
+        {
+            bool active = target.Id == snapshot.ActiveTargetId;
+            var tab = new Button
+            {
+                Content = target.Label, Margin = new Thickness(0, 0, 6, 0), IsEnabled = !snapshot.Busy,
+                Background = active ? LibraryTheme.AccentSoft : LibraryTheme.Surface,
+                BorderBrush = active ? LibraryTheme.SelectedLine : LibraryTheme.Line,
+                FontWeight = active ? FontWeight.SemiBold : FontWeight.Normal
+            };
+            AutomationProperties.SetName(tab, target.Label + ", platform");
+            tab.Click += (_, _) => Raise("target", target.Id);
+            tabs.Children.Add(tab);
+        }
+    }
+
     private void RenderCards()
     {
         library.Children.Clear();
@@ -451,8 +461,18 @@ public sealed class LibraryShell : UserControl
     {
         var include = new CheckBox { Content = "Include", IsChecked = card.Included, IsEnabled = card.CanToggleInclude && !snapshot.Busy, VerticalAlignment = VerticalAlignment.Center };
         AutomationProperties.SetName(include, "Include " + card.Title);
-        // Subscribed after the initial value, so only the user's change is reported.
-        include.IsCheckedChanged += (_, _) => Raise("include", card.Id, include.IsChecked == true);
+        // Subscribed after the initial value, so only the user's change is reported. When the owner
+        // refuses the change, the snapshot keeps the old state and the box shows it again.
+        include.IsCheckedChanged += (_, _) =>
+        {
+            if (restoring) return;
+            Raise("include", card.Id, include.IsChecked == true);
+            bool included = snapshot.Games.FirstOrDefault(item => item.Id == card.Id)?.Included ?? card.Included;
+            if (include.IsChecked == included) return;
+            restoring = true;
+            try { include.IsChecked = included; }
+            finally { restoring = false; }
+        };
         return include;
     }
 

@@ -50,6 +50,7 @@ public static class LibraryShellChecks
             Require(actions.Last() == new LibraryAction("target", "a8pico"), "A platform tab must ask for its own target id.");
             Named<CheckBox>("Include Ready Arcade").IsChecked = true;
             Require(actions.Last() == new LibraryAction("include", "ready", true), "The include toggle must report the game and its wanted state.");
+            Require(Named<CheckBox>("Include Ready Arcade").IsChecked == false && actions.Count == 2, "An include the owner did not apply must show the unchanged state again, without asking twice.");
             Require(!Named<CheckBox>("Include Pending Adventure").IsEnabled, "A game that cannot be toggled must show a disabled include toggle.");
             Require(Cards().SequenceEqual(["featured", "ready", "pending"]), "Featured games lead the library and every game appears once.");
             Named<TextBox>("Find a game").Text = "  adventure ";
