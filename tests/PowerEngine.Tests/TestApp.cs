@@ -4,6 +4,8 @@ using Avalonia.Headless;
 using RenvoNor;
 
 [assembly: AvaloniaTestApplication(typeof(PowerEngine.Tests.TestApp))]
+// Several tests capture the console or set the program's static seams, so they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace PowerEngine.Tests;
 
