@@ -70,6 +70,33 @@ public class PayloadTests
         Assert.False(Directory.Exists(output) && Directory.EnumerateFileSystemEntries(output).Any());
     }
 
+    /// <summary>
+    /// An AGI title's disk files are checked against its profile before the converter runs: the matching
+    /// set is staged and built into the title's qualified package, a changed file ends the build.
+    /// </summary>
+    [Fact]
+    public void BuildChecksAnAgiTitlesDiskFilesAgainstItsProfile()
+    {
+        string source = TempFolder();
+        File.WriteAllText(Path.Combine(source, "LOGDIR"), "Crown Quest stand-in logic directory\n");
+        File.WriteAllText(Path.Combine(source, "VOL.0"), "Crown Quest stand-in volume 0\n");
+        File.WriteAllText(Path.Combine(source, "WORDS.TOK"), "Crown Quest stand-in word list\n");
+        string[] Build(string output) => ["--build", "--entry", "rad-kq1", "--target", "rad", "--source", source, "--output", output];
+        string output = Path.Combine(TempFolder(), "SD");
+
+        var (code, _, stderr) = RunMain(Build(output));
+        Assert.True(code == 0, stderr);
+        Assert.Equal(EmbeddedCatalog.Titles().Single(title => title.Id == "rad-kq1").BuildFor("rad"),
+            FileIntegrity.Sha256(Path.Combine(output, "GAMES", "Adventures", "KQ1.MPE")));
+
+        File.WriteAllText(Path.Combine(source, "VOL.0"), "Crown Quest changed volume 0\n");
+        string refused = Path.Combine(TempFolder(), "SD");
+        (code, _, stderr) = RunMain(Build(refused));
+        Assert.Equal(1, code);
+        Assert.Equal("The selected folder does not hold a supported edition of Crown Quest. Files that do not match the supported edition: VOL.0.", stderr.TrimEnd());
+        Assert.False(Directory.Exists(refused));
+    }
+
     [Fact]
     public void VerifyPackagePrintsItsSummary()
     {
