@@ -61,34 +61,17 @@ public class AtariTests
         AtariPreparationChecks.Reply(option).Replace("FirmwareVersion=" + option.FirmwareVersion, "FirmwareVersion=1.6.20")
             .Replace(option.FirmwareBuild, new string('d', 64));
 
-    static (int Code, string Output, string Error) RunMain(params string[] args)
-    {
-        var output = new StringWriter(); var error = new StringWriter();
-        var (previousOut, previousError) = (Console.Out, Console.Error);
-        Console.SetOut(output); Console.SetError(error);
-        try { return (DesktopProgram.Main(args), output.ToString(), error.ToString()); }
-        finally { Console.SetOut(previousOut); Console.SetError(previousError); }
-    }
-
     [Fact]
     public void SelfTestPicoRunsBootselAndFactoryChecksWithAtariPreparation()
     {
         var original = AtariFirmwareUsb.Host;
-        var (code, output, error) = RunMain("--self-test-pico");
+        var (code, output, error) = TestApp.RunMain("--self-test-pico");
         Assert.True(code == 0, error);
         using var result = JsonDocument.Parse(output);
         Assert.True(result.RootElement.GetProperty("ok").GetBoolean());
         Assert.True(result.RootElement.GetProperty("checks").GetInt32() > 0);
         Assert.False(result.RootElement.GetProperty("cartridgeWritten").GetBoolean());
         Assert.Same(original, AtariFirmwareUsb.Host);
-    }
-
-    [Fact]
-    public void AtariPreparationChecksPassOnTheEarlierQualifiedReleases()
-    {
-        var root = Directory.CreateTempSubdirectory("power-engine-atari-checks-").FullName;
-        try { Assert.True(AtariPreparationChecks.Run(root) >= 20); }
-        finally { Directory.Delete(root, true); }
     }
 
     [Fact]
@@ -105,7 +88,7 @@ public class AtariTests
         var fixture = "/Volumes/External/ChatGPT/" + Guid.NewGuid().ToString("N");
         try
         {
-            var (code, output, error) = RunMain("--verify-support-capture", fixture);
+            var (code, output, error) = TestApp.RunMain("--verify-support-capture", fixture);
             // The fixture checks ran (they create the folder); the release's Atari firmware rows
             // are then checked and the stand-in catalogue is refused.
             Assert.True(Directory.Exists(Path.Combine(fixture, "fixture-storage")));

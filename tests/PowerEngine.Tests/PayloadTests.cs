@@ -11,17 +11,6 @@ namespace PowerEngine.Tests;
 /// </summary>
 public class PayloadTests
 {
-    static (int Code, string Output, string Error) RunMain(params string[] args)
-    {
-        var output = new StringWriter();
-        var error = new StringWriter();
-        var (previousOut, previousError) = (Console.Out, Console.Error);
-        Console.SetOut(output);
-        Console.SetError(error);
-        try { return (DesktopProgram.Main(args), output.ToString(), error.ToString()); }
-        finally { Console.SetOut(previousOut); Console.SetError(previousError); }
-    }
-
     static string TempFolder()
     {
         string folder = Path.Combine(Path.GetTempPath(), "mpe-payload-test-" + Guid.NewGuid().ToString("N"));
@@ -37,7 +26,7 @@ public class PayloadTests
         File.WriteAllText(Path.Combine(source, "CAVE.EXE"), "Cave Quest stand-in original program\n");
         string output = Path.Combine(TempFolder(), "SD");
 
-        var (code, stdout, stderr) = RunMain("--build", "--entry", "cave-quest", "--target", "teensy", "--source", source, "--output", output);
+        var (code, stdout, stderr) = TestApp.RunMain("--build", "--entry", "cave-quest", "--target", "teensy", "--source", source, "--output", output);
 
         Assert.True(code == 0, stderr);
         var lines = stdout.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => JsonDocument.Parse(line).RootElement).ToArray();
@@ -62,7 +51,7 @@ public class PayloadTests
         string source = sourceKind == "folder" ? folder : sourceKind == "wrong-extension" ? Path.Combine(folder, "PIXELRUN.TXT") : "";
         string output = Path.Combine(TempFolder(), "SD");
 
-        var (code, stdout, stderr) = RunMain("--build", "--entry", entry, "--target", "teensy", "--source", source, "--output", output);
+        var (code, stdout, stderr) = TestApp.RunMain("--build", "--entry", entry, "--target", "teensy", "--source", source, "--output", output);
 
         Assert.Equal(1, code);
         Assert.Equal(message, stderr.TrimEnd());
@@ -84,14 +73,14 @@ public class PayloadTests
         string[] Build(string output) => ["--build", "--entry", "rad-kq1", "--target", "rad", "--source", source, "--output", output];
         string output = Path.Combine(TempFolder(), "SD");
 
-        var (code, _, stderr) = RunMain(Build(output));
+        var (code, _, stderr) = TestApp.RunMain(Build(output));
         Assert.True(code == 0, stderr);
         Assert.Equal(EmbeddedCatalog.Titles().Single(title => title.Id == "rad-kq1").BuildFor("rad"),
             FileIntegrity.Sha256(Path.Combine(output, "GAMES", "Adventures", "KQ1.MPE")));
 
         File.WriteAllText(Path.Combine(source, "VOL.0"), "Crown Quest changed volume 0\n");
         string refused = Path.Combine(TempFolder(), "SD");
-        (code, _, stderr) = RunMain(Build(refused));
+        (code, _, stderr) = TestApp.RunMain(Build(refused));
         Assert.Equal(1, code);
         Assert.Equal("The selected folder does not hold a supported edition of Crown Quest. Files that do not match the supported edition: VOL.0.", stderr.TrimEnd());
         Assert.False(Directory.Exists(refused));
@@ -100,7 +89,7 @@ public class PayloadTests
     [Fact]
     public void VerifyPackagePrintsItsSummary()
     {
-        var (code, stdout, stderr) = RunMain("--verify-package");
+        var (code, stdout, stderr) = TestApp.RunMain("--verify-package");
 
         Assert.True(code == 0, stderr);
         var summary = JsonDocument.Parse(stdout).RootElement;

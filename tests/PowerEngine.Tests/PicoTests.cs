@@ -21,18 +21,6 @@ namespace PowerEngine.Tests;
 /// </summary>
 public class PicoTests
 {
-    static (int Code, string Output, string Error) RunMain(params string[] args)
-    {
-        var output = new StringWriter();
-        var error = new StringWriter();
-        var previousOut = Console.Out;
-        var previousError = Console.Error;
-        Console.SetOut(output);
-        Console.SetError(error);
-        try { return (DesktopProgram.Main(args), output.ToString(), error.ToString()); }
-        finally { Console.SetOut(previousOut); Console.SetError(previousError); }
-    }
-
     /// <summary>Extracts the payload the program carries into a fresh folder.</summary>
     static string StagePayload()
     {
@@ -72,7 +60,7 @@ public class PicoTests
         int picoOptions = EmbeddedCatalog.Firmware().Count(option => BootselGuide.AppliesTo(option.Target));
         Assert.True(picoOptions > 0);
 
-        var (code, output, error) = RunMain("--verify-pico-factory", payload);
+        var (code, output, error) = TestApp.RunMain("--verify-pico-factory", payload);
         Assert.True(code == 0, error);
         using (var result = JsonDocument.Parse(output))
         {
@@ -87,7 +75,7 @@ public class PicoTests
         var changed = JsonNode.Parse(manifest)!;
         changed["devices"]![0]!["firmwareBuild"] = new string('b', 64);
         File.WriteAllText(manifestFile, changed.ToJsonString());
-        (code, _, error) = RunMain("--verify-pico-factory", payload);
+        (code, _, error) = TestApp.RunMain("--verify-pico-factory", payload);
         Assert.Equal(1, code);
         Assert.Contains("does not match the selected firmware", error);
 
@@ -97,24 +85,9 @@ public class PicoTests
         byte[] bytes = File.ReadAllBytes(eraser);
         bytes[0] ^= 0xFF;
         File.WriteAllBytes(eraser, bytes);
-        (code, _, error) = RunMain("--verify-pico-factory", payload);
+        (code, _, error) = TestApp.RunMain("--verify-pico-factory", payload);
         Assert.Equal(1, code);
         Assert.Contains("missing or changed", error);
-    }
-
-    /// <summary>
-    /// The first commit's own checks: the BOOTSEL host parsers, the factory session (erase, return, install,
-    /// both Duo boards), the transfer and A5200 final-block rules, and the Duo flash-identity flow.
-    /// </summary>
-    [Fact]
-    public void SelfTestPicoRunsTheProgramsOwnFactoryChecks()
-    {
-        var (code, output, error) = RunMain("--self-test-pico");
-        Assert.True(code == 0, error);
-        using var result = JsonDocument.Parse(output);
-        Assert.True(result.RootElement.GetProperty("ok").GetBoolean());
-        Assert.True(result.RootElement.GetProperty("checks").GetInt32() > 0);
-        Assert.False(result.RootElement.GetProperty("cartridgeWritten").GetBoolean());
     }
 
     [AvaloniaTheory]

@@ -20,6 +20,18 @@ public static class TestApp
     [ModuleInitializer]
     internal static void UseTestProfile() => Environment.SetEnvironmentVariable("MIVIZA_DESKTOP_PROFILE", Profile);
 
+    /// <summary>Runs the program's command line as its Main does, with standard output and error captured.</summary>
+    internal static (int Code, string Output, string Error) RunMain(params string[] args)
+    {
+        var output = new StringWriter();
+        var error = new StringWriter();
+        var (previousOut, previousError) = (Console.Out, Console.Error);
+        Console.SetOut(output);
+        Console.SetError(error);
+        try { return (DesktopProgram.Main(args), output.ToString(), error.ToString()); }
+        finally { Console.SetOut(previousOut); Console.SetError(previousError); }
+    }
+
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<DesktopApp>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }

@@ -50,15 +50,6 @@ public class UpdateTests
         public void Report(int value) => Values.Add(value);
     }
 
-    static (int Code, string Output) RunMain(params string[] args)
-    {
-        var output = new StringWriter();
-        var previous = Console.Out;
-        Console.SetOut(output);
-        try { return (DesktopProgram.Main(args), output.ToString()); }
-        finally { Console.SetOut(previous); }
-    }
-
     static string NewFolder() => Directory.CreateTempSubdirectory("power-engine-update-").FullName;
 
     [Fact]
@@ -70,7 +61,7 @@ public class UpdateTests
         // The single-platform manifest shape, which the mode wraps under --rid.
         File.WriteAllText(Path.Combine(folder, "manifest.json"), JsonSerializer.Serialize(Entry("2.1.5", Hash(archive), archive.Length)));
 
-        var (code, output) = RunMain("--verify-update-archive", Path.Combine(folder, "update.zip"),
+        var (code, output, _) = TestApp.RunMain("--verify-update-archive", Path.Combine(folder, "update.zip"),
             "--manifest", Path.Combine(folder, "manifest.json"), "--rid", "win-x64");
 
         Assert.Equal(0, code);
@@ -99,7 +90,7 @@ public class UpdateTests
         })
         {
             File.WriteAllText(manifest, json);
-            var (code, output) = RunMain("--verify-update-archive", zip, "--manifest", manifest, "--rid", "win-x64");
+            var (code, output, _) = TestApp.RunMain("--verify-update-archive", zip, "--manifest", manifest, "--rid", "win-x64");
             Assert.Equal(1, code);
             Assert.Equal("", output);
         }
