@@ -37,7 +37,7 @@ internal static class DesktopUpdateService
     internal static HttpMessageHandler? Handler;
 
     /// <summary>
-    /// The running assembly's version cut to three parts, so 1.0.0.0 compares and prints as 1.0.0,
+    /// The running assembly's version cut to three parts, so 2.3.19.0 compares and prints as 2.3.19,
     /// the same form the manifest uses.
     /// </summary>
     internal static Version CurrentVersion

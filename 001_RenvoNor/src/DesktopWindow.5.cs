@@ -102,7 +102,6 @@ internal sealed partial class DesktopWindow : Window
 			Func<Task<string?>>? chooseFolder = null,
 			Func<Task<string?>>? chooseFile = null)
 		{
-			Window? choose = null;
 			Button folder = new()
 			{
 				Content = "Choose folder…"
@@ -122,79 +121,30 @@ internal sealed partial class DesktopWindow : Window
 				Foreground = Avalonia.Media.Brush.Parse("#A13729"),
 				IsVisible = false
 			};
-			bool picking = false;
-			folder.Click += async (_, _) =>
-			{
-				// Both buttons share the picking flag and are disabled together, so only one
-				// picker runs at a time. The finally block restores them whether the pick
-				// succeeds, is cancelled or fails.
-				if (picking) return;
-				picking = true;
-				errorText.IsVisible = false;
-				errorText.Text = null;
-				folder.IsEnabled = false;
-				file.IsEnabled = false;
-				try
-				{
-					string? selected = await (chooseFolder is null ? filePicker.PickFolderAsync("Choose files for " + LibrarySummary.TitleFor(title, Device)) : chooseFolder());
-					// An empty or null result means the picker was dismissed. The chooser stays
-					// open so the user can try the other kind of source.
-					if (!string.IsNullOrEmpty(selected)) choose!.Close(selected);
-				}
-				catch (OperationCanceledException)
-				{
-				}
-				catch (Exception failure)
-				{
-					errorText.Text = failure.Message;
-					errorText.IsVisible = true;
-				}
-				finally
-				{
-					picking = false;
-					folder.IsEnabled = true;
-					file.IsEnabled = true;
-				}
-			};
-			file.Click += async (_, _) =>
-			{
-				if (picking) return;
-				picking = true;
-				errorText.IsVisible = false;
-				errorText.Text = null;
-				folder.IsEnabled = false;
-				file.IsEnabled = false;
-				try
-				{
-					string? selected = await (chooseFile is null ? PickSourceFileAsync(title) : chooseFile());
-					if (!string.IsNullOrEmpty(selected)) choose!.Close(selected);
-				}
-				catch (OperationCanceledException)
-				{
-				}
-				catch (Exception failure)
-				{
-					errorText.Text = failure.Message;
-					errorText.IsVisible = true;
-				}
-				finally
-				{
-					picking = false;
-					folder.IsEnabled = true;
-					file.IsEnabled = true;
-				}
-			};
-			cancel.Click += (_, _) => choose!.Close();
-			choose = new()
+			Window choose = new()
 			{
 				Title = "Choose files for " + LibrarySummary.TitleFor(title, Device),
 				Width = 460,
 				SizeToContent = SizeToContent.Height,
 				WindowStartupLocation = WindowStartupLocation.CenterOwner
 			};
-			// Closing is refused while a folder or file picker is awaiting. If the window closed
-			// mid-pick, the handler would later call Close on a window that is already gone.
-			choose.Closing += (_, args) => { if (picking) args.Cancel = true; };
+			// One SourceChoice serves the buttons and refuses closing while a picker is awaiting.
+			SourceChoice choice = new()
+			{
+				folder = folder,
+				file = file,
+				cancel = cancel,
+				errorText = errorText,
+				choose = choose,
+				window = this,
+				title = title,
+				chooseFolder = chooseFolder,
+				chooseFile = chooseFile
+			};
+			folder.Click += choice.OnChooseFolder;
+			file.Click += choice.OnChooseFile;
+			cancel.Click += choice.OnCancel;
+			choose.Closing += choice.OnClosing;
 			StackPanel panel = new()
 			{
 				Margin = new Avalonia.Thickness(24),

@@ -203,6 +203,16 @@ public class GameFilesTests
     }
 
     [AvaloniaFact]
+    public void SourceChooserClosesOnAChosenFolderAndKeepsCancelAndFailuresApart()
+    {
+        // The first commit's own check of the chooser, on the TeensyROM+ tab (Cave Quest is a folder title).
+        var window = new DesktopWindow(true);
+        window.SelectTarget("teensy");
+        typeof(DesktopWindow).GetMethod("VerifySourceChooserLifecycle", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(window, []);
+    }
+
+    [AvaloniaFact]
     public void CheckFilesAcceptsTheStagedChoiceAndTheCardTurnsReady()
     {
         var window = new DesktopWindow(true);
