@@ -319,8 +319,11 @@ namespace RenvoNor
         public void Copy(PicoBootselVolume volume, byte[] uf2, string destination)
             => CopyBound(volume, uf2, destination, null);
 
-        public void CopyBound(PicoBootselVolume volume, byte[] uf2, string destination,
-            Action? beforeFirstByte)
+        /// <summary>
+        /// The checks CopyBound and CopyA5200FactoryFirmware make before they open the output.
+        /// Returns the board as inspected right before writing.
+        /// </summary>
+        private PicoBootselVolume Bound(PicoBootselVolume volume, byte[] uf2, string destination)
         {
             // The destination must be a bare file name ending in .uf2. Path separators and ".."
             // cannot match the pattern, so the file always lands in the volume root.
@@ -336,6 +339,13 @@ namespace RenvoNor
             var current = Inspect(volume.Root);
             if (current.Identity != volume.Identity || current.BoardId != volume.BoardId)
                 throw new IOException("The BOOTSEL board changed. Select the intended board again.");
+            return current;
+        }
+
+        public void CopyBound(PicoBootselVolume volume, byte[] uf2, string destination,
+            Action? beforeFirstByte)
+        {
+            var current = Bound(volume, uf2, destination);
             // Create-new also refuses to overwrite arbitrary pre-existing data.
             // WriteThrough + Flush(true) leaves no cached metadata/data for the
             // board to miss when it reboots into normal firmware; an exception
@@ -362,12 +372,7 @@ namespace RenvoNor
         /// </summary>
         public void CopyA5200FactoryFirmware(PicoBootselVolume volume, byte[] uf2, string destination)
         {
-            if (volume == null || volume.BoardId != Board || !Regex.IsMatch(destination ?? "", "\\A[A-Za-z0-9_.-]+\\.uf2\\z", RegexOptions.IgnoreCase))
-                throw new IOException("A matching BOOTSEL board and UF2 file are required.");
-            if (uf2 == null || uf2.Length == 0 || uf2.Length % 512 != 0) throw new IOException("The firmware UF2 has an invalid length.");
-            var current = Inspect(volume.Root);
-            if (current.Identity != volume.Identity || current.BoardId != volume.BoardId)
-                throw new IOException("The BOOTSEL board changed. Select the intended board again.");
+            var current = Bound(volume, uf2, destination);
             // No buffer, so each write reaches the volume when it is made and closing the handle
             // after a failed final block has nothing left to write.
             using var stream = new FileStream(FileIntegrity.ChildPath(current.Root, destination),
