@@ -952,6 +952,7 @@ internal static class CardScanner
             return Regex.IsMatch(id, "^[A-Z0-9]{6}$") ? id : "";
         }
         catch (IOException) { return ""; }
+        catch (InvalidDataException) { return ""; }
         catch (UnauthorizedAccessException) { return ""; }
         catch (ArgumentException) { return ""; }
     }

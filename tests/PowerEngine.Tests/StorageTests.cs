@@ -248,6 +248,9 @@ public class StorageTests
             // The saves AppController finds for the removed title (CardScanner.SavedData), from a scan of the card
             // made by hand: CardScanner.Scan itself stops at the allocation unit here.
             var scan = new CardScan { Root = card.Root, Identity = "card-identity", Record = CardInstaller.ReadRecord(card.Root, Device) };
+            // A package among the title's files that is cut short gives no save id, and the gathering goes on.
+            File.WriteAllBytes(FileIntegrity.ChildPath(card.Root, "GAMES/Adventures/CAVEQST.A8P"), [.. "A8P1"u8, .. new byte[60]]);
+            scan.Entries[CaveQuest.Id] = new ScannedEntry { Id = CaveQuest.Id, Files = { new InstalledFile { Path = "GAMES/Adventures/CAVEQST.A8P" } } };
             var saves = CardScanner.SavedData(scan, [CaveQuest], false);
             Assert.Equal([save], saves.Select(file => file.Path));
 
