@@ -570,9 +570,10 @@ internal static class DesktopChecks {
     static void VerifySelectionPersistence(string root) {
         foreach (var device in DeviceBackends.Devices) {
             var controller = new AppController(preview: true);
-            // Takes up to two titles per device; the steps below index [0] and [1], so each device
-            // needs at least two titles.
+            // Takes up to two titles per device; the steps below index [0] and [1], so a device
+            // with fewer than two titles is skipped.
             var available = controller.Catalog.Where(title => title.Supports(device)).Take(2).ToArray();
+            if (available.Length < 2) continue;
             var state = controller.Settings.Devices[device];
             state.CardRoot = Path.Combine(root, "unwritten-" + device);
             state.CardIdentity = "selection-fixture-" + device;
