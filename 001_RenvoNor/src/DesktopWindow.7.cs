@@ -49,7 +49,12 @@ internal sealed partial class DesktopWindow : Window
             // The scan callback below reads window.firmware and window.controller, so the variable
             // must exist before the constructor call that captures it.
             DesktopWindow window = null!;
-            window = new DesktopWindow(true, null, () => [.. cards], (selectedDevice, token) =>
+            window = new DesktopWindow(true, null, () =>
+            {
+                events.Add("discover");
+                if (holdFinalDiscovery) { finalDiscovery.Set(); finishDiscovery.Wait(); }
+                return [.. cards];
+            }, (selectedDevice, token) =>
             {
                 token.ThrowIfCancellationRequested();
                 // The fake scan reports whatever firmware option is currently selected as live, so
@@ -58,8 +63,13 @@ internal sealed partial class DesktopWindow : Window
                 var scan = new CardScan { Root = target.Root, Identity = target.Identity, Firmware = AtariPreparationChecks.Report(selectedOption, live: true), Record = new InstallationRecord { Device = selectedDevice } };
                 // Writing into controller.Scans stands in for a real USB scan; the counter lets
                 // each expectation prove exactly how many scans a Prepare action caused.
+                if (mode == "unavailable") { scan.Firmware = new FirmwareReport(); scan.FirmwareUsbDiagnostic = "USB endpoint: no COM port on this Pico."; }
+                if (mode == "wrong-pair") scan.Firmware.Values[selectedDevice == "a8duo" ? "PeerBuild" : "FirmwareBuild"] = new string('c', 64);
                 window.controller.Scans[selectedDevice] = scan;
                 scans++;
+                events.Add("scan");
+                if (mode == "cancel") return Task.Delay(Timeout.Infinite, token);
+                if (mode == "cancel-after-scan") holdFinalDiscovery = true;
                 return Task.CompletedTask;
             }, () => { confirmations++; return Task.CompletedTask; });
             try
