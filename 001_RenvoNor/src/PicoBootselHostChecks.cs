@@ -160,8 +160,8 @@ namespace RenvoNor
             // ancestors, and reaching a node with no parent stops the walk normally.
             if (result == 0xD) yield break;
             if (result != 0) throw new IOException("The USB device tree could not be read.");
-            // The walk is capped at 12 levels, and deeper chains throw, so an unexpected device
-            // tree cannot loop forever.
+            // The walk is capped at 12 levels, and ancestors beyond that are not read, so an
+            // unexpected device tree cannot loop forever.
             for (var depth = 0; depth < 12; depth++)
             {
                 var text = new StringBuilder(512);
@@ -173,7 +173,7 @@ namespace RenvoNor
                 if (result != 0) throw new IOException("The USB parent device could not be read.");
                 node = parent;
             }
-            throw new IOException("The USB ancestry exceeds the supported depth.");
+            yield break;
         }
 
         [SupportedOSPlatform("windows")]
