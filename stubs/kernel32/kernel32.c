@@ -1,5 +1,5 @@
 /*
- * Stand-in for Windows kernel32.dll, for the converter launcher (002_part) on Linux only.
+ * Stand-in for Windows kernel32.dll, for the converter launcher (SharedConverterLauncher) on Linux only.
  * It is not the Windows library: it exports only GetModuleFileName, and only for the running
  * executable (module NULL), whose path it reads from /proc/self/exe. The .NET runtime probes
  * for DllImport("kernel32.dll") on Linux first as "kernel32.dll.so", so the launcher's build

@@ -4,7 +4,7 @@ using Xunit;
 namespace PowerEngine.Tests;
 
 /// <summary>
-/// Runs the built converter launcher (002_part) as its own process, placed in temporary payload folders. It
+/// Runs the built converter launcher (SharedConverterLauncher) as its own process, placed in temporary payload folders. It
 /// finds its own path through the kernel32 stand-in, so it is started through its apphost, never `dotnet X.dll`.
 /// </summary>
 public class LauncherTests
