@@ -23,21 +23,21 @@ namespace RenvoNor;
 
 sealed partial class DesktopWindow : Window
 {
-    sealed partial class gm
+    sealed partial class FactorySetupRun
     {
         internal async Task RunFactorySetupAsync(CancellationToken token)
         {
-            bvm.SetStatus("Checking matching factory installation files…");
+            window.SetStatus("Checking matching factory installation files…");
             var payload = await Payload.EnsureAsync(token);
             // Loading the recipe reads files, so it runs off the UI thread; cancellation is
             // checked again before the wizard opens.
             var recipe = await Task.Run(() => PicoFactoryRecipe.Load(payload, device, option), token);
             token.ThrowIfCancellationRequested();
-            bool reconnected = await PicoFactoryWizard.ShowAsync(bvm.optionsWindow ?? bvm, payload, recipe,
-                message => bvm.activity.Append(DateTime.Now.ToString("HH:mm:ss")).Append("  ").AppendLine(message));
+            bool reconnected = await PicoFactoryWizard.ShowAsync(window.optionsWindow ?? window, payload, recipe,
+                message => window.activity.Append(DateTime.Now.ToString("HH:mm:ss")).Append("  ").AppendLine(message));
             // The message depends on whether the wizard reports a reconnect and on the device
             // family; Atari cartridges also get a warning against erasing or flashing again.
-            bvm.SetStatus(reconnected ? DeviceBackends.IsAtari(device) ?
+            window.SetStatus(reconnected ? DeviceBackends.IsAtari(device) ?
                     "Factory firmware sent. Reconnect normal cartridge USB storage, then press Prepare. MPE will check the running firmware; a matching cartridge is ready for games. Do not erase or flash it again." :
                     "Factory firmware sent. Reconnect normal cartridge USB storage, refresh, then check the running firmware before preparing your library." :
                     "Factory setup closed. Check the board's installation state before using the cartridge.");

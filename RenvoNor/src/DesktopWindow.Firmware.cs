@@ -341,6 +341,6 @@ sealed partial class DesktopWindow : Window
         }
         // Pico devices get the factory wizard: it erases each board and sends the matching
         // factory firmware from the payload's BootselInstaller.
-        await WorkAsync(token => new gm { bvm = this, device = device, option = option }.RunFactorySetupAsync(token));
+        await WorkAsync(token => new FactorySetupRun { window = this, device = device, option = option }.RunFactorySetupAsync(token));
     }
 }

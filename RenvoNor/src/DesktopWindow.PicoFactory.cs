@@ -8,9 +8,9 @@ sealed partial class DesktopWindow : Window
     /// One factory setup run: the window it reports to, and the Pico device and firmware option
     /// whose factory recipe RunFactorySetupAsync loads.
     /// </summary>
-    sealed partial class gm
+    sealed partial class FactorySetupRun
     {
-        public DesktopWindow bvm;
+        public DesktopWindow window;
         public string device;
         public FirmwareOption option;
     }
