@@ -848,7 +848,7 @@ internal sealed class AppController
         {
             if (source.SelectedEntries.Contains(title.Id)) { destination.DeselectedEntries.Remove(title.Id); if (!destination.SelectedEntries.Contains(title.Id)) destination.SelectedEntries.Add(title.Id); }
             else if (source.DeselectedEntries.Contains(title.Id)) { destination.SelectedEntries.Remove(title.Id); if (!destination.DeselectedEntries.Contains(title.Id)) destination.DeselectedEntries.Add(title.Id); }
-            string source0; if (source.SourceLocations.TryGetValue(title.Id, out source0)) destination.SourceLocations[title.Id] = source0;
+            string location; if (source.SourceLocations.TryGetValue(title.Id, out location)) destination.SourceLocations[title.Id] = location;
         }
     }
 

@@ -128,9 +128,9 @@ internal static class AtariFirmwareUsb
         catch(TimeoutException){diagnostic=diagnostic.StartsWith("INFO exchange",StringComparison.Ordinal)
             ?diagnostic.Replace("INFO exchange","INFO timeout")+": the status request timed out."
             :diagnostic+": timed out.";}
-        catch(ManagementException timeout){
+        catch(ManagementException management){
             // On Windows the management error code is reported in place of the generic HResult.
-            var code=timeout.HResult; if(OperatingSystem.IsWindows())code=(int)timeout.ErrorCode;
+            var code=management.HResult; if(OperatingSystem.IsWindows())code=(int)management.ErrorCode;
             diagnostic+=": Windows management query failed (0x"+code.ToString("X8")+").";
         }
         catch(System.Runtime.InteropServices.COMException native){

@@ -377,9 +377,9 @@ internal static class AtariFirmwareUsbTests
             result = AtariFirmwareUsb.Apply(plan, update, progress, () => { }, CancellationToken.None);
             Check(result.Updated && host.Events.Count(value => value == "update") == 1 && host.Events.Contains("reconnect"),
                 "A lost acknowledgement requires exact reconnect verification and never resends UPDATE");
-            foreach (var crc in new Exception[] { new IOException(PrivateDiagnosticFixtureText), new InvalidOperationException(PrivateDiagnosticFixtureText), new TimeoutException(PrivateDiagnosticFixtureText) })
+            foreach (var ackError in new Exception[] { new IOException(PrivateDiagnosticFixtureText), new InvalidOperationException(PrivateDiagnosticFixtureText), new TimeoutException(PrivateDiagnosticFixtureText) })
             {
-                host = fresh(); host.AckError = crc; AtariFirmwareUsb.Host = host;
+                host = fresh(); host.AckError = ackError; AtariFirmwareUsb.Host = host;
                 plan = AtariFirmwareUsb.Prepare(target, "a8duo", option, CancellationToken.None);
                 result = AtariFirmwareUsb.Apply(plan, update, progress, () => { }, CancellationToken.None);
                 // The acknowledgement failure types (IO, invalid operation, timeout) all lead to

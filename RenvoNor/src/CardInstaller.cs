@@ -183,13 +183,13 @@ internal static class CardInstaller {
         if (record == null || record.SchemaVersion != 1 || record.Device != device || record.Files == null)
             throw new InvalidDataException("This card belongs to a different device setup or has an unreadable installation record.");
         record.Components = record.Components ?? new Dictionary<string, string>();
-        var seenOwnerPath = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var seenPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (InstalledFile item in record.Files) {
             if (item == null) throw new InvalidDataException("Invalid card installation entry.");
             // Each recorded path must resolve inside the card; paths are unique
             // case-insensitively, matching the dictionaries built from them.
             FileIntegrity.ChildPath(card, item.Path);
-            if (!seenOwnerPath.Add(item.Path)) throw new InvalidDataException("Duplicate card installation entry.");
+            if (!seenPaths.Add(item.Path)) throw new InvalidDataException("Duplicate card installation entry.");
             item.Owners = item.Owners ?? new List<string>();
             // Entries without an owner list take their EntryId as the single owner.
             if (item.Owners.Count == 0 && !string.IsNullOrEmpty(item.EntryId)) item.Owners.Add(item.EntryId);
@@ -277,44 +277,44 @@ internal static class CardInstaller {
         }
         // Old notices are removed only when their on-card hash still matches the record; edited
         // copies stay on the card but are dropped from the record.
-        foreach (var old0 in old.Files) {
-            if (desired.ContainsKey(old0.Path) || !SupersededNotice(old0, desired)) continue;
-            string oldPath = FileIntegrity.ChildPath(card, old0.Path);
+        foreach (var oldFile in old.Files) {
+            if (desired.ContainsKey(oldFile.Path) || !SupersededNotice(oldFile, desired)) continue;
+            string oldPath = FileIntegrity.ChildPath(card, oldFile.Path);
             if (File.Exists(oldPath)) {
-                if (FileIntegrity.Sha256(oldPath) != old0.Sha256) continue;
-                journal.Changes.Add(new CardChange { Path = old0.Path, Remove = true, HadOriginal = true,
-                    OldSha256 = old0.Sha256, Backup = backupPrefix + old0.Path });
+                if (FileIntegrity.Sha256(oldPath) != oldFile.Sha256) continue;
+                journal.Changes.Add(new CardChange { Path = oldFile.Path, Remove = true, HadOriginal = true,
+                    OldSha256 = oldFile.Sha256, Backup = backupPrefix + oldFile.Path });
             }
-            record.Files.RemoveAll(x => string.Equals(x.Path, old0.Path, StringComparison.OrdinalIgnoreCase));
+            record.Files.RemoveAll(x => string.Equals(x.Path, oldFile.Path, StringComparison.OrdinalIgnoreCase));
         }
         // On Atari, a desktop file at the card root is retired once the same name is being
         // installed under SYS/.
-        if (DeviceBackends.IsAtari(device)) foreach (var old0 in old.Files.Where(x => x.DesktopOnly &&
+        if (DeviceBackends.IsAtari(device)) foreach (var oldFile in old.Files.Where(x => x.DesktopOnly &&
                 x.Path.IndexOf('/') < 0 && desired.ContainsKey("SYS/" + x.Path))) {
-            string oldPath = FileIntegrity.ChildPath(card, old0.Path);
+            string oldPath = FileIntegrity.ChildPath(card, oldFile.Path);
             if (File.Exists(oldPath)) {
-                if (FileIntegrity.Sha256(oldPath) != old0.Sha256) continue;
-                journal.Changes.Add(new CardChange { Path = old0.Path, Remove = true, HadOriginal = true,
-                    OldSha256 = old0.Sha256, Backup = backupPrefix + old0.Path });
+                if (FileIntegrity.Sha256(oldPath) != oldFile.Sha256) continue;
+                journal.Changes.Add(new CardChange { Path = oldFile.Path, Remove = true, HadOriginal = true,
+                    OldSha256 = oldFile.Sha256, Backup = backupPrefix + oldFile.Path });
             }
-            record.Files.RemoveAll(x => string.Equals(x.Path, old0.Path, StringComparison.OrdinalIgnoreCase));
+            record.Files.RemoveAll(x => string.Equals(x.Path, oldFile.Path, StringComparison.OrdinalIgnoreCase));
         }
-        if (!desktop) foreach (var old0 in old.Files.Where(x => x.DesktopOnly)) {
+        if (!desktop) foreach (var oldFile in old.Files.Where(x => x.DesktopOnly)) {
             // Skip paths already scheduled for removal above, so no path gets two journal entries.
-            if (desired.ContainsKey(old0.Path) || journal.Changes.Any(x => x.Remove &&
-                string.Equals(x.Path, old0.Path, StringComparison.OrdinalIgnoreCase))) continue;
-            string oldPath = FileIntegrity.ChildPath(card, old0.Path);
+            if (desired.ContainsKey(oldFile.Path) || journal.Changes.Any(x => x.Remove &&
+                string.Equals(x.Path, oldFile.Path, StringComparison.OrdinalIgnoreCase))) continue;
+            string oldPath = FileIntegrity.ChildPath(card, oldFile.Path);
             if (File.Exists(oldPath)) {
                 // A modified desktop-only file stops the install, except superseded notices, which
                 // are left in place untouched.
-                if (FileIntegrity.Sha256(oldPath) != old0.Sha256) {
-                    if (SupersededNotice(old0, desired)) continue;
-                    throw new IOException("A modified desktop file was preserved: " + old0.Path);
+                if (FileIntegrity.Sha256(oldPath) != oldFile.Sha256) {
+                    if (SupersededNotice(oldFile, desired)) continue;
+                    throw new IOException("A modified desktop file was preserved: " + oldFile.Path);
                 }
-                journal.Changes.Add(new CardChange { Path = old0.Path, Remove = true,
-                    HadOriginal = true, OldSha256 = old0.Sha256, Backup = backupPrefix + old0.Path });
+                journal.Changes.Add(new CardChange { Path = oldFile.Path, Remove = true,
+                    HadOriginal = true, OldSha256 = oldFile.Sha256, Backup = backupPrefix + oldFile.Path });
             }
-            record.Files.RemoveAll(x => string.Equals(x.Path, old0.Path, StringComparison.OrdinalIgnoreCase));
+            record.Files.RemoveAll(x => string.Equals(x.Path, oldFile.Path, StringComparison.OrdinalIgnoreCase));
         }
         if (!desktop && device == "kff2") foreach (string candidate in new[] { "Sys/HAMSTEROS.MPE", "HAMSTEROS.MPE" })
             if (File.Exists(FileIntegrity.ChildPath(card, candidate)) && !oldByPath.ContainsKey(candidate))

@@ -207,7 +207,7 @@ internal static class CardScanner
         if (!Directory.Exists(games))
             return result;
         // System and reserved folders are never treated as package locations.
-        var well = new HashSet<string>(new[]
+        var reservedFolders = new HashSet<string>(new[]
         {
             "System Volume Information", "$RECYCLE.BIN", "SAVES", "SYS", "VMS", "APPS",
             "Firmware", "GGVM", "GBVM", "ROM", "ROMS", "7800",
@@ -225,7 +225,7 @@ internal static class CardScanner
             // The popped folder is checked again because it may have changed since it was pushed.
             if ((attributes & (FileAttributes.Hidden | FileAttributes.System | FileAttributes.ReparsePoint)) != 0 ||
                 Path.GetFileName(item.Item1).StartsWith(".", StringComparison.Ordinal) ||
-                well.Contains(Path.GetFileName(item.Item1)))
+                reservedFolders.Contains(Path.GetFileName(item.Item1)))
             {
                 continue;
             }
@@ -249,7 +249,7 @@ internal static class CardScanner
                 }
                 if ((attributes & FileAttributes.Directory) != 0)
                 {
-                    if (!well.Contains(name))
+                    if (!reservedFolders.Contains(name))
                         pending.Push(Tuple.Create(path, item.Item2 + 1));
                     continue;
                 }
@@ -546,16 +546,16 @@ internal static class CardScanner
             scan.Firmware = new FirmwareReport();
         }
         TitleDefinition[] titles = catalog.Where(item => item.Supports(device)).ToArray();
-        var activation = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var searchNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var titlesByName = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
         foreach (TitleDefinition title in titles.Where(NativeGame))
         {
             foreach (string name in PrimaryNames(title, device))
             {
-                activation.Add(name);
+                searchNames.Add(name);
                 // The matching .SPK name is searched as well so packages stored beside the program
                 // are found in the same pass.
-                activation.Add(Path.GetFileNameWithoutExtension(name) + ".SPK");
+                searchNames.Add(Path.GetFileNameWithoutExtension(name) + ".SPK");
                 if (!titlesByName.TryGetValue(name, out HashSet<string>? owners))
                     titlesByName.Add(name, owners = new HashSet<string>());
                 owners.Add(title.Id);
@@ -563,10 +563,10 @@ internal static class CardScanner
             foreach (InstalledFile file in scan.Record.Files.Where(file =>
                 OwnedBy(file, title.Id) && GameProgramPath(file.Path)))
             {
-                activation.Add(Path.GetFileName(file.Path));
+                searchNames.Add(Path.GetFileName(file.Path));
             }
         }
-        Dictionary<string, List<string>> discovered = GameFiles(target.Root, activation, cancel);
+        Dictionary<string, List<string>> discovered = GameFiles(target.Root, searchNames, cancel);
         foreach (TitleDefinition title in titles)
         {
             if (NativeGame(title))

@@ -54,12 +54,12 @@ static class DesktopA5200PicoChecks
             "A5200Pico firmware admits three entries with its own resident launcher.");
         // A 64-character value fills the SHA-256 hex field, so the parser takes it as a
         // well-formed firmware build.
-        var name = new string('a', 64);
-        var diagnostic = "PIPICO5200-DIAGNOSTIC=1\nPlatform=pipicoa5200\n[Status]\nTarget=P516\nBoard=pipicoA5200-RP2040-16MiB\nFirmwareVersion=0.3.10\nCurrentFirmwareSha256=" + name + "\nStartupMode=USB_STORAGE\nProtectedBootVerified=1\nCurrentRecoveryPages=0\n[/Status]\n[StorageDiagnostic]\nStartupMode=USB_STORAGE\nStorageStatus=DISK READY\n[/StorageDiagnostic]\n";
+        var foreignBuild = new string('a', 64);
+        var diagnostic = "PIPICO5200-DIAGNOSTIC=1\nPlatform=pipicoa5200\n[Status]\nTarget=P516\nBoard=pipicoA5200-RP2040-16MiB\nFirmwareVersion=0.3.10\nCurrentFirmwareSha256=" + foreignBuild + "\nStartupMode=USB_STORAGE\nProtectedBootVerified=1\nCurrentRecoveryPages=0\n[/Status]\n[StorageDiagnostic]\nStartupMode=USB_STORAGE\nStorageStatus=DISK READY\n[/StorageDiagnostic]\n";
         var saved = A5200PicoSupport.Parse(diagnostic);
         // The parser maps the diagnostic's Platform value to "a5200pico" and exposes the checksum
         // as FirmwareBuild; a parsed file is never Live.
-        Require(saved.HasFirmwareIdentity && saved.Get("FirmwareBuild") == name &&
+        Require(saved.HasFirmwareIdentity && saved.Get("FirmwareBuild") == foreignBuild &&
             saved.Get("Platform") == "a5200pico" && saved.Get("RecoveryState") == "ready" && !saved.Live,
             "BOOTDIAG identifies the saved A5200Pico firmware state.");
         // A wrong Target, a repeated field, nonzero recovery pages or an unverified protected boot
@@ -77,7 +77,7 @@ static class DesktopA5200PicoChecks
             "An already matching A5200Pico firmware needs no copied update.");
         // Restoring the foreign checksum makes the firmware differ again, so one update file is
         // expected.
-        saved.Values["FirmwareBuild"] = name;
+        saved.Values["FirmwareBuild"] = foreignBuild;
         var normal = AppController.FirmwareInstallFiles("a5200pico", option, saved, null, null);
         Require(normal.Count == 1 && normal[0].Destination == "FIRMWARE.UPD" &&
             normal.All(file => !file.Destination.EndsWith(".uf2", StringComparison.OrdinalIgnoreCase)),

@@ -160,12 +160,12 @@ internal static class DesktopChecks {
                 basicRule.Editions[2].Select(file => file.Name).SequenceEqual<string>(Enumerable.Range(1, 6).Select(n => "disk" + n + ".img")),
                 "Basic must accept each complete installed edition and the six DOS disks without speech, ROM or PCM prerequisites.");
         }
-        var guybrush = catalog.Single(title => title.Id == "loom");
-        Require(LibrarySummary.TitleFor(guybrush, "teensy") == "Loom" &&
-                !LibrarySummary.For(guybrush, "teensy").Contains("Experimental"),
+        var loom = catalog.Single(title => title.Id == "loom");
+        Require(LibrarySummary.TitleFor(loom, "teensy") == "Loom" &&
+                !LibrarySummary.For(loom, "teensy").Contains("Experimental"),
                 "Teensy Loom uses its simple title without an experimental label.");
-        Require(LibrarySummary.TitleFor(guybrush, "kff2") == "Loom" &&
-                LibrarySummary.For(guybrush, "kff2").StartsWith("Experimental"),
+        Require(LibrarySummary.TitleFor(loom, "kff2") == "Loom" &&
+                LibrarySummary.For(loom, "kff2").StartsWith("Experimental"),
                 "The simple Loom title retains the separate KFF2 edition's qualification status.");
         bool space = catalog.Any(title => title.Id == "space-harrier");
         bool coco3 = catalog.Any(title => title.Id == "coco3vm");
@@ -174,25 +174,25 @@ internal static class DesktopChecks {
         // Zero when the retired Solo arcade cards are still present, otherwise two. This value
         // drives both the shared count and the a8pico count.
         int expectedRetired = catalog.Any(title => title.Id == "a8-double-dragon") ? 0 : 2;
-        bool kungFuStrip = catalog.Any(title => title.Id == "kung-fu-master" && title.Supports("a8pico"));
+        bool soloKungFu = catalog.Any(title => title.Id == "kung-fu-master" && title.Supports("a8pico"));
         bool sharedAtari = IsSharedAtariLibrary(catalog);
         int mixedAtari = sharedAtari ? VerifySharedAtariLibrary(catalog) : 0;
         Require(catalog.Any(title => title.Id == "a8-double-dragon") == catalog.Any(title => title.Id == "a8-gauntlet"),
             "The two retired Solo arcade cards must be removed together.");
         // The split library must keep Kung-Fu Master on Duo only and not on Solo.
-        if (!sharedAtari && expectedRetired > 0) Require(!kungFuStrip && catalog.Any(title => title.Id == "kung-fu-master" && title.Supports("a8duo")),
+        if (!sharedAtari && expectedRetired > 0) Require(!soloKungFu && catalog.Any(title => title.Id == "kung-fu-master" && title.Supports("a8duo")),
             "The historical split library retains its qualified Duo editions.");
         int nativeMonkey = catalog.Any(MonkeyNativeSupport.IsTitle) ? 1 : 0;
         bool colonel = catalog.Any(title => title.Id == "colonel" && title.Supports("kff2"));
-        int security = catalog.Count(title => title.Id is "monkey2" or "teensy-space-ace" or "sidewinder" or "atlantis-source" or "street-fighter-2");
+        int teensyAdded = catalog.Count(title => title.Id is "monkey2" or "teensy-space-ace" or "sidewinder" or "atlantis-source" or "street-fighter-2");
         int radAdded = CountRadAdditions(catalog);
-        int ti99Strip = catalog.Any(title => title.Id == "ti99-monkey") ? 1 : 0;
+        int ti99Monkey = catalog.Any(title => title.Id == "ti99-monkey") ? 1 : 0;
         int ti99Segatrio = catalog.Any(title => title.Id == "ti99-segatrio") ? 1 : 0;
         int picoColecoSegatrio = catalog.Any(title => title.Id == "picoleco-segatrio") ? 1 : 0;
         // The baseline of 59 shared titles is adjusted by each optional title present; the VM
         // family strip subtracts one because three families replace the older single-system offers
         // while keeping the total one lower.
-        int shared = 59 - expectedRetired + (space ? 1 : 0) + (coco3 ? 1 : 0) + (xevious ? 1 : 0) + (kungFu ? 1 : 0) + security + nativeMonkey - (strip ? 1 : 0);
+        int shared = 59 - expectedRetired + (space ? 1 : 0) + (coco3 ? 1 : 0) + (xevious ? 1 : 0) + (kungFu ? 1 : 0) + teensyAdded + nativeMonkey - (strip ? 1 : 0);
         bool ti99Sierra = catalog.Any(title => title.Id is "ti99-kq2" or "ti99-sq2");
         if (ti99Sierra) {
             foreach (var id in new[] { "ti99-kq2", "ti99-sq2" }) {
@@ -209,7 +209,7 @@ internal static class DesktopChecks {
         // Titles that are not counted in the shared base: native a5200pico titles, eleven fixed
         // entries, RAD additions, TI-99 and PicoColeco extras, and five more fixed entries. Adding
         // a new device-specific title requires raising one of these terms.
-        int expected = native + 11 + (ti99Sierra ? 2 : 0) + radAdded + ti99Strip + 5 + picoColecoSierra + ti99Segatrio + picoColecoSegatrio;
+        int expected = native + 11 + (ti99Sierra ? 2 : 0) + radAdded + ti99Monkey + 5 + picoColecoSierra + ti99Segatrio + picoColecoSegatrio;
         // The Distinct check makes duplicate ids fail here too, because a repeated id would
         // otherwise still satisfy the count.
         Require(catalog.Count == shared + (sharedAtari ? 0 : 5) + expected && catalog.Select(title => title.Id).Distinct(StringComparer.Ordinal).Count() == catalog.Count,
@@ -217,13 +217,13 @@ internal static class DesktopChecks {
         // Expected title count per device. Every key must cover each entry of
         // DeviceBackends.Devices, because the loop below indexes this dictionary directly.
         var visible = new Dictionary<string, int> {
-            ["teensy"] = 38 + (space ? 1 : 0) + (coco3 ? 1 : 0) + (xevious ? 1 : 0) + (kungFu ? 1 : 0) + security - (strip ? 1 : 0),
+            ["teensy"] = 38 + (space ? 1 : 0) + (coco3 ? 1 : 0) + (xevious ? 1 : 0) + (kungFu ? 1 : 0) + teensyAdded - (strip ? 1 : 0),
             ["teensy128"] = 5,
             ["kff2"] = 31 + (colonel ? 1 : 0) + (kungFu ? 1 : 0) - (strip ? 1 : 0),
-            ["a8pico"] = sharedAtari ? mixedAtari : 16 - expectedRetired + (kungFuStrip ? 1 : 0) + nativeMonkey,
+            ["a8pico"] = sharedAtari ? mixedAtari : 16 - expectedRetired + (soloKungFu ? 1 : 0) + nativeMonkey,
             ["a8duo"] = sharedAtari ? mixedAtari : 16 + (kungFu ? 1 : 0) + nativeMonkey,
             ["rad"] = 7 + radAdded,
-            ["ti99"] = 4 + (ti99Sierra ? 2 : 0) + ti99Strip + ti99Segatrio,
+            ["ti99"] = 4 + (ti99Sierra ? 2 : 0) + ti99Monkey + ti99Segatrio,
             ["picoleco"] = 5 + picoColecoSierra + picoColecoSegatrio,
             ["a5200pico"] = native
         };
@@ -337,8 +337,8 @@ internal static class DesktopChecks {
                 "Duo preferences must round trip separately from A8PicoCart.");
             // The JSON reader must yield object[] for arrays and Dictionary<string, object> for
             // objects.
-            var reader = Json.Parse("{\"entries\":[{\"bytes\":12,\"ready\":true}]}");
-            bool readable = reader["entries"] is object[] jsonEntries && jsonEntries[0] is Dictionary<string, object> jsonItem && Convert.ToInt64(jsonItem["bytes"]) == 12 && Convert.ToBoolean(jsonItem["ready"]);
+            var parsed = Json.Parse("{\"entries\":[{\"bytes\":12,\"ready\":true}]}");
+            bool readable = parsed["entries"] is object[] jsonEntries && jsonEntries[0] is Dictionary<string, object> jsonItem && Convert.ToInt64(jsonItem["bytes"]) == 12 && Convert.ToBoolean(jsonItem["ready"]);
             Require(readable,
                 "Preserve the catalog's dictionary/array contract.");
             string invalidSettings = Path.Combine(temp, "invalid-settings.json");
@@ -378,8 +378,8 @@ internal static class DesktopChecks {
             } finally {
                 CardInstaller.RecoveryDirectory = previousRecoveryDirectory;
             }
-            var drives = CardDiscovery.ParseInfo("<plist><dict><key>Internal</key><false/><key>TotalSize</key><integer>4096</integer><key>VolumeUUID</key><string>sample</string></dict></plist>");
-            Require(drives["Internal"] == "false" && drives["TotalSize"] == "4096", "Parse diskutil volume identities.");
+            var volumeInfo = CardDiscovery.ParseInfo("<plist><dict><key>Internal</key><false/><key>TotalSize</key><integer>4096</integer><key>VolumeUUID</key><string>sample</string></dict></plist>");
+            Require(volumeInfo["Internal"] == "false" && volumeInfo["TotalSize"] == "4096", "Parse diskutil volume identities.");
             Require(CardDiscovery.IsBootselStorage("rpi-rp2") && !CardDiscovery.IsBootselStorage(null) && !CardDiscovery.IsBootselStorage("A8PICO"), "Recognize BOOTSEL independently of ordinary cartridge storage capacity.");
             // BOOTSEL detection must follow the label, not the size. A 1 GiB RPI-RP2 counts as
             // BOOTSEL, while a 16 GiB FAT32 A8PICO does not.
@@ -418,8 +418,8 @@ internal static class DesktopChecks {
     }
 
     static void VerifySidewinderConversion(string root, IEnumerable<TitleDefinition> catalog) {
-        var catalogs = catalog.Where(title => title.Id is "rad-sidewinder" or "sidewinder").ToArray();
-        foreach (var title in catalogs) {
+        var sidewinderTitles = catalog.Where(title => title.Id is "rad-sidewinder" or "sidewinder").ToArray();
+        foreach (var title in sidewinderTitles) {
             string target = title.Id == "rad-sidewinder" ? "rad" : "teensy";
             var expectedPath = GameSearchCatalog.SidewinderOutputPath(title, target);
             var originalRule = GameSearchCatalog.SidewinderOriginalRule(title, target);

@@ -63,7 +63,7 @@ internal static class DesktopLibraryHighlights
         // false and never reach RadFamily. Calls passed down from 2.3.17 arrive here with version
         // "2.3.16".
         int? radRank = device == "rad" ? RadAdventurePriority(version, id) : null;
-        if (radRank is int currentBackend) return (currentBackend, false);
+        if (radRank is int adventureRank) return (adventureRank, false);
 
         if (version == "2.3.16")
         {

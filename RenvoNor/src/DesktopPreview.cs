@@ -150,12 +150,12 @@ internal static class DesktopPreview
                 .Single(control => ReferenceEquals(control.Content, panel));
             // Only bordered cards whose Tag matches a filtered game are measured, so hidden or
             // non-matching cards do not add grid rows.
-            var rows = panel.Children.OfType<WrapPanel>().SelectMany(grid => grid.Children.OfType<Border>())
+            var cardBorders = panel.Children.OfType<WrapPanel>().SelectMany(grid => grid.Children.OfType<Border>())
                 .Where(border => border.Tag is string id && matchingCards.Any(card => card.Id == id)).ToArray();
             // Row positions are the distinct card Y offsets within the panel, rounded to 2
             // decimals so sub-pixel jitter does not split one row in two. For example, cards at
             // 12.001 and 11.999 both round to 12.00 and count as a single row.
-            var rowPositions = rows.Select(border =>
+            var rowPositions = cardBorders.Select(border =>
             {
                 var point = border.TranslatePoint(new Point(), panel) ?? throw new InvalidDataException("Card geometry is unavailable.");
                 return Math.Round(point.Y, 2);
@@ -182,7 +182,7 @@ internal static class DesktopPreview
             window.UpdateLayout();
             var viewportPoint = libraryScroll.TranslatePoint(new Point(), window) ?? throw new InvalidDataException("Library viewport geometry is unavailable.");
             var viewport = new Rect(viewportPoint, libraryScroll.Viewport);
-            var cardBindings = rows.Select(border => (border, card: matchingCards.Single(card => card.Id == (string)border.Tag!))).ToArray();
+            var cardBindings = cardBorders.Select(border => (border, card: matchingCards.Single(card => card.Id == (string)border.Tag!))).ToArray();
             var cardRecords = cardBindings.Select(item =>
             {
                 var border = item.border;
@@ -226,7 +226,7 @@ internal static class DesktopPreview
             if (cancel is not null && (!cancel.IsVisible || cancel.Bounds.Width <= 0 ||
                     cancel.Bounds.Height <= 0 || cancel.IsEnabled != (view == "preparing")))
                 throw new InvalidDataException("The actual preparation action must visibly offer Cancel, then disable its Cancelling state.");
-            var decorativeHelp = window.GetLogicalDescendants().OfType<Button>().SingleOrDefault(button => PreviewButtonName(button) == "Help");
+            var helpButton = window.GetLogicalDescendants().OfType<Button>().SingleOrDefault(button => PreviewButtonName(button) == "Help");
             var nativeMenu = NativeMenu.GetMenu(Application.Current!);
             var nativeCommandNames = nativeMenu?.Items.OfType<NativeMenuItem>().Select(item => item.Header).ToArray() ?? [];
             // The application name must be the product's, and native menu headers may contain no
@@ -248,14 +248,14 @@ internal static class DesktopPreview
                 throw new InvalidOperationException("All three toolbar controls must share their top and height.");
             /* Exercise the durable command once through native focus chrome, Return and Escape, proving its command stays mounted. */
             bool helpCommandMatched = false;
-            var helpFlyout = decorativeHelp?.Flyout as MenuFlyout;
+            var helpFlyout = helpButton?.Flyout as MenuFlyout;
             if (helpFlyout is not null)
             {
                 try
                 {
                     /* This is one programmatic keyboard opening, never a repeated activation or machine write. */
-                    decorativeHelp!.Focus(NavigationMethod.Tab);
-                    decorativeHelp.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Return });
+                    helpButton!.Focus(NavigationMethod.Tab);
+                    helpButton.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Return });
                     Dispatcher.UIThread.RunJobs();
                     if (!helpFlyout.IsOpen) throw new InvalidOperationException("Help must open from keyboard activation.");
                     // Escape is sent to the first menu item so the flyout closes without choosing

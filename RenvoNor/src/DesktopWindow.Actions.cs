@@ -329,9 +329,9 @@ sealed partial class DesktopWindow : Window
             // The operation epoch is captured so that progress reports are tied to this operation
             // and not to one that started later.
             var epoch = operationEpoch;
-            var installer = await DesktopUpdateService.DownloadAsync(candidate, folder, new InlineProgress<int>(value => Report(epoch, "Downloading update… " + value + "%", value)), token);
-            SetStatus("Verified update saved to " + installer);
-            await DesktopInfo.ShowTextAsync(this, "Verified update ready", "The complete update is saved at:\n\n" + installer + "\n\nClose Power Engine, extract the archive and replace the application.");
+            var archivePath = await DesktopUpdateService.DownloadAsync(candidate, folder, new InlineProgress<int>(value => Report(epoch, "Downloading update… " + value + "%", value)), token);
+            SetStatus("Verified update saved to " + archivePath);
+            await DesktopInfo.ShowTextAsync(this, "Verified update ready", "The complete update is saved at:\n\n" + archivePath + "\n\nClose Power Engine, extract the archive and replace the application.");
         });
     }
     private void SetProgress(int? value)

@@ -119,7 +119,7 @@ internal sealed partial class DesktopWindow : Window
     // Explain which first-party system will change before any backup work begins.
     private async Task<bool> ReviewInstallationAsync(string device, ManagedPlan plan, bool preserveData)
     {
-        DeviceSettings card = controller.Settings.Devices[device];
+        DeviceSettings settings = controller.Settings.Devices[device];
         var review = new Window { Title = "Review installation", Width = 560, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterOwner };
         // Match the built-in start dialog: Install is the single highlighted action.
         var install = new Button { Content = "Install", MinWidth = 100 }; install.Classes.Add("accent");
@@ -141,7 +141,7 @@ internal sealed partial class DesktopWindow : Window
             ? "HamsterOS is skipped because HAMSTEROS.OLD is present."
             : plan.MatchedAtariDesktop != null
                 ? "This release installs the matching HamsterOS and its bundled apps."
-                : card.IncludeHamsterOS
+                : settings.IncludeHamsterOS
                     ? "HamsterOS (" + (controller.DesktopBytes(device) / 1024.0).ToString("0.#") + " KB)"
                     : "HamsterOS is unchecked.";
         string device_setup = plan.LibraryOnly
@@ -150,7 +150,7 @@ internal sealed partial class DesktopWindow : Window
         string systems = device_setup + "\n" + system;
         panel.Children.Add(new TextBlock
         {
-            Text = card.CardRoot + "\n\n" + plan.Space.Summary + "\n" + plan.Space.Text + "\n" + SpaceDetail(plan.Space) +
+            Text = settings.CardRoot + "\n\n" + plan.Space.Summary + "\n" + plan.Space.Text + "\n" + SpaceDetail(plan.Space) +
                 (plan.RecordVerification ? "\n\nAlready verified game files will be kept; Power Engine will save their installation information without copying those files again." : "") + "\n\n" + systems +
                 (plan.Space.Removals > 0 ? "\nUnchecked installed items will be removed." : "") +
                 (preserveData ? "\nSaves and settings are kept." : "\nVerified saves and settings for unchecked items will be deleted."),

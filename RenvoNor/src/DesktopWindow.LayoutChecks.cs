@@ -44,8 +44,8 @@ internal sealed partial class DesktopWindow : Window
         MonkeyNativeSupportTests.Run(Path.Combine(checkRoot, "native-monkey"));
         // The window receives a URL opener that only records URLs, so the support action can be
         // checked without launching a browser.
-        var initial = new { Urls = new List<string>() };
-        var window = new DesktopWindow(true, url => { initial.Urls.Add(url); return Task.CompletedTask; });
+        var openedLinks = new { Urls = new List<string>() };
+        var window = new DesktopWindow(true, url => { openedLinks.Urls.Add(url); return Task.CompletedTask; });
         try
         {
             window.VerifySourceChooserLifecycle();
@@ -60,21 +60,21 @@ internal sealed partial class DesktopWindow : Window
             bool sharedAtari = DesktopChecks.IsSharedAtariLibrary(window.controller.Catalog);
             int atariCount = sharedAtari ? DesktopChecks.VerifySharedAtariLibrary(window.controller.Catalog) : 0;
             bool vmFamily = DesktopChecks.VerifyVmFamilyLibrary(window.controller.Catalog);
-            int a5200Picos = window.controller.Catalog.Count(title => title.Id is "picoleco-kq2" or "picoleco-sq2");
+            int picoColecoSierra = window.controller.Catalog.Count(title => title.Id is "picoleco-kq2" or "picoleco-sq2");
             int a5200Pico = window.controller.Catalog.Count(title => title.Supports("a5200pico"));
             int expectedNativeMonkeyCount = window.controller.Catalog.Any(MonkeyNativeSupport.IsTitle) ? 1 : 0;
             bool hasKff2Colonel = window.controller.Catalog.Any(title => title.Id == "colonel" && title.Supports("kff2"));
-            bool tiPicoKq2 = window.controller.Catalog.Any(title => title.Id is "ti99-kq2" or "ti99-sq2");
+            bool ti99Sierra = window.controller.Catalog.Any(title => title.Id is "ti99-kq2" or "ti99-sq2");
 
             // Both sequels are asserted as a pair: once either ID is present, each of them must
             // appear exactly once with ti99 support.
-            if (tiPicoKq2)
-                foreach (string _tiKq2Id in new[] { "ti99-kq2", "ti99-sq2" })
+            if (ti99Sierra)
+                foreach (string sequelId in new[] { "ti99-kq2", "ti99-sq2" })
                     AssertDesktop(
-                        window.controller.Catalog.Count(title => title.Id == _tiKq2Id && title.Supports("ti99")) == 1,
-                        "Both qualified PicoPEB sequels must be offered together: " + _tiKq2Id);
-            int expectedRadAdded = window.controller.Catalog.Count(title => title.Id is "monkey2" or "teensy-space-ace" or "sidewinder" or "atlantis-source" or "street-fighter-2");
-            int expectedTi99SegaKind = DesktopChecks.CountRadAdditions(window.controller.Catalog);
+                        window.controller.Catalog.Count(title => title.Id == sequelId && title.Supports("ti99")) == 1,
+                        "Both qualified PicoPEB sequels must be offered together: " + sequelId);
+            int teensyAdded = window.controller.Catalog.Count(title => title.Id is "monkey2" or "teensy-space-ace" or "sidewinder" or "atlantis-source" or "street-fighter-2");
+            int radAdded = DesktopChecks.CountRadAdditions(window.controller.Catalog);
             int tiMonkey = window.controller.Catalog.Any(title => title.Id == "ti99-monkey") ? 1 : 0;
             int tiSegaTrio = window.controller.Catalog.Any(title => title.Id == "ti99-segatrio") ? 1 : 0;
             int picoSegaTrio = window.controller.Catalog.Any(title => title.Id == "picoleco-segatrio") ? 1 : 0;
@@ -83,7 +83,7 @@ internal sealed partial class DesktopWindow : Window
             // found, plus the added titles, minus one when the VM family library is in use. For
             // example, with Space Harrier and Xevious present, 3 added titles and a VM family, the
             // count is 38 + 2 + 3 - 1 = 42.
-            int expected = 38 + (hasSpaceHarrier ? 1 : 0) + (hasCoCo3Vm ? 1 : 0) + (hasXevious ? 1 : 0) + (hasKungFu ? 1 : 0) + expectedRadAdded - (vmFamily ? 1 : 0);
+            int expected = 38 + (hasSpaceHarrier ? 1 : 0) + (hasCoCo3Vm ? 1 : 0) + (hasXevious ? 1 : 0) + (hasKungFu ? 1 : 0) + teensyAdded - (vmFamily ? 1 : 0);
             // There are seven target headers, plus one more only when some title supports
             // a5200pico. Solo and Duo share a single header, which the next assertion checks.
             AssertDesktop(window.Content is LibraryShell && window.Icon != null && window.LibraryState.Targets.Count == 7 + (a5200Pico > 0 ? 1 : 0) && window.LibraryState.Games.Count == expected,
@@ -121,7 +121,7 @@ internal sealed partial class DesktopWindow : Window
             AssertDesktop(window.processingRequests == 0 && window.operation == null && window.controller.Scans.Count == 0,
                           "Opening the library must not scan storage, check files, extract payloads, convert games or check updates.");
             window.HandleLibraryAction(new LibraryAction("support", null, false));
-            AssertDesktop(initial.Urls.SequenceEqual(new[] { "https://buymeacoffee.com/examplemaker" }) &&
+            AssertDesktop(openedLinks.Urls.SequenceEqual(new[] { "https://buymeacoffee.com/examplemaker" }) &&
                           window.processingRequests == 0 && window.operation == null && window.controller.Scans.Count == 0,
                           "Buy Me a Coffee must open only the established support website without starting preparation or discovery.");
 
@@ -135,9 +135,9 @@ internal sealed partial class DesktopWindow : Window
                 ["kff2"] = 31 + (hasKff2Colonel ? 1 : 0) + (hasKungFu ? 1 : 0) - (vmFamily ? 1 : 0),
                 ["a8pico"] = sharedAtari ? atariCount : 16 - expectedA8AbsentCount + (hasA8KungFu ? 1 : 0) + expectedNativeMonkeyCount,
                 ["a8duo"] = sharedAtari ? atariCount : 16 + (hasKungFu ? 1 : 0) + expectedNativeMonkeyCount,
-                ["rad"] = 7 + expectedTi99SegaKind,
-                ["ti99"] = 4 + (tiPicoKq2 ? 2 : 0) + tiMonkey + tiSegaTrio,
-                ["picoleco"] = 5 + a5200Picos + picoSegaTrio
+                ["rad"] = 7 + radAdded,
+                ["ti99"] = 4 + (ti99Sierra ? 2 : 0) + tiMonkey + tiSegaTrio,
+                ["picoleco"] = 5 + picoColecoSierra + picoSegaTrio
             };
             // a5200pico gets its own tab only when at least one title supports it, matching the
             // extra header counted above.
@@ -392,17 +392,17 @@ internal sealed partial class DesktopWindow : Window
                           "Choosing a search location must open a cheap review with an explicit Start scan action.");
             review.Close();
             window.SelectTarget("kff2");
-            var cardRoot = new CardTarget { Root = Path.Combine(checkRoot, "cached-card"), Identity = "display-cache" };
+            var cachedCard = new CardTarget { Root = Path.Combine(checkRoot, "cached-card"), Identity = "display-cache" };
             var kffState = window.controller.Settings.Devices["kff2"];
-            kffState.CardRoot = cardRoot.Root;
-            kffState.CardIdentity = cardRoot.Identity;
-            var cachedScan = new CardScan { Root = cardRoot.Root, Identity = cardRoot.Identity };
+            kffState.CardRoot = cachedCard.Root;
+            kffState.CardIdentity = cachedCard.Identity;
+            var cachedScan = new CardScan { Root = cachedCard.Root, Identity = cachedCard.Identity };
             window.controller.Scans["kff2"] = cachedScan;
             // Exactly one selectable kff2 firmware option with built-in entries is expected here;
             // Single throws if there are none or several.
             var option = window.controller.GetFirmwareOptions("kff2").Single(item => item.Available && item.BuiltInEntries.Length > 0);
             var verifiedDesktopFile = option.Files.First(file => file.DesktopOnly && Path.GetExtension(file.Destination).Equals(".MPE", StringComparison.OrdinalIgnoreCase));
-            string verifiedDesktopPath = FileIntegrity.ChildPath(cardRoot.Root, verifiedDesktopFile.Destination);
+            string verifiedDesktopPath = FileIntegrity.ChildPath(cachedCard.Root, verifiedDesktopFile.Destination);
             Directory.CreateDirectory(Path.GetDirectoryName(verifiedDesktopPath)!);
             File.WriteAllText(verifiedDesktopPath, "Qualified desktop display-cache fixture");
             // The fixture's hash is written into the firmware option, so the built-in capture
@@ -419,12 +419,12 @@ internal sealed partial class DesktopWindow : Window
             // IOException inside this block.
             using (var openDesktop = new FileStream(verifiedDesktopPath, FileMode.Open, FileAccess.Read, FileShare.None))
             {
-                bool rehashed = false;
+                bool rehashBlocked = false;
                 // DesktopStatus is expected to hit the lock. This proves the fixture works before
                 // the UI-only actions are exercised under it.
                 try { window.controller.DesktopStatus("kff2"); }
-                catch (IOException) { rehashed = true; }
-                AssertDesktop(rehashed, "The fixture must block any attempted desktop rehash while UI-only actions run.");
+                catch (IOException) { rehashBlocked = true; }
+                AssertDesktop(rehashBlocked, "The fixture must block any attempted desktop rehash while UI-only actions run.");
                 // These UI-only cache-backed actions must not read the inaccessible desktop file.
                 window.RefreshLibrary();
                 window.SelectTarget("teensy");

@@ -137,7 +137,7 @@ sealed partial class DesktopWindow : Window
     /// </summary>
     TitleDefinition Offered(string id) => controller.Catalog.Single(title => title.Id == id && title.Supports(Device));
     /// <summary>The active tab lists the titles that support the current device.</summary>
-    bool IncludedTitle(TitleDefinition title) => title.Supports(Device);
+    bool SupportsActiveDevice(TitleDefinition title) => title.Supports(Device);
     string PendingSource(string device, string id) => pendingSources.TryGetValue(SourceKey(device, id), out string? value) ? value : "";
     /// <summary>
     /// A check counts only while the remembered source still equals the path that was checked.
@@ -194,9 +194,9 @@ sealed partial class DesktopWindow : Window
     {
         // With no scan there is nothing to capture, so any stale snapshot for this device is
         // dropped.
-        CardScan? built = controller.ScanFor(device);
-        if (built == null) { displayBuiltIns.Remove(device); return; }
-        displayBuiltIns[device] = new(built, controller.Settings.Devices[device].FirmwareId,
+        CardScan? scan = controller.ScanFor(device);
+        if (scan == null) { displayBuiltIns.Remove(device); return; }
+        displayBuiltIns[device] = new(scan, controller.Settings.Devices[device].FirmwareId,
             controller.Catalog.Where(title => title.Supports(device) && controller.IsBuiltIn(device, title.Id)).Select(title => title.Id).ToHashSet(StringComparer.Ordinal));
     }
     void ConfigureAdvancedOptions()
@@ -281,7 +281,7 @@ sealed partial class DesktopWindow : Window
         FirmwareOption? option = firmware.SelectedItem as FirmwareOption;
         bool includeDesktop = controller.IncludeDesktopForPreparation(device, option);
         string release = DesktopUpdateService.CurrentVersion.ToString(3);
-        LibraryCard[] cards = controller.Catalog.Where(IncludedTitle).OrderBy(FeaturedRank).ThenBy(title => title.Title, StringComparer.OrdinalIgnoreCase)
+        LibraryCard[] cards = controller.Catalog.Where(SupportsActiveDevice).OrderBy(FeaturedRank).ThenBy(title => title.Title, StringComparer.OrdinalIgnoreCase)
             .Select(title => Card(device, title, state, includeDesktop, option, release)).ToArray();
         CardScan? scan = controller.ScanFor(device);
         LibraryState = new()

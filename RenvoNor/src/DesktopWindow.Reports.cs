@@ -109,10 +109,10 @@ internal sealed partial class DesktopWindow : Window
                 if (AppController.HasMatchedAtariDesktop((FirmwareOption)window.firmware.SelectedItem!))
                 {
                     Expect(!window.desktop.IsVisible && window.atariDesktopHint.IsVisible && window.atariDesktopHint.Text!.StartsWith("This release installs the matching HamsterOS and its bundled apps.", StringComparison.Ordinal) && window.atariDesktopHint.Text.Contains("HAMSTEROS.OLD"), "Unavailable USB firmware status must show the matching desktop and text-menu instructions without an optional checkbox.");
-                    var opt = Path.Combine(target.Root, "HAMSTEROS.OLD"); File.WriteAllText(opt, "owner's disabled desktop");
+                    var optOutFile = Path.Combine(target.Root, "HAMSTEROS.OLD"); File.WriteAllText(optOutFile, "owner's disabled desktop");
                     window.UpdateAvailability();
                     Expect(window.atariDesktopHint.Text.StartsWith("HamsterOS is skipped because HAMSTEROS.OLD is present.", StringComparison.Ordinal), "A mounted cartridge's .OLD opt-out must be visible during USB fallback.");
-                    File.Delete(opt);
+                    File.Delete(optOutFile);
                 }
                 else
                     Expect(window.desktop.IsEnabled && window.desktop.IsChecked == true && settings.IncludeHamsterOS, "Unavailable USB firmware status must keep the selected HamsterOS checkbox enabled for older packages.");
@@ -400,8 +400,8 @@ internal sealed partial class DesktopWindow : Window
         var random = Guid.NewGuid().ToString("N");
         // The finish time plus a random suffix names the history copy; CreateNew throws instead of
         // overwriting if the name already exists.
-        var histor = Path.Combine(directory, report.FinishedAt.ToString("yyyyMMdd-HHmmss-fffffff") + "-" + random + ".json");
-        using (var stream = new FileStream(histor, FileMode.CreateNew, FileAccess.Write))
+        var historyPath = Path.Combine(directory, report.FinishedAt.ToString("yyyyMMdd-HHmmss-fffffff") + "-" + random + ".json");
+        using (var stream = new FileStream(historyPath, FileMode.CreateNew, FileAccess.Write))
         using (var writer = new StreamWriter(stream))
             writer.Write(json);
         // The temporary file shares the random suffix, so parallel saves never collide on it.
@@ -496,7 +496,7 @@ internal sealed partial class DesktopWindow : Window
             catch (Exception exception) when (exception is InvalidOperationException or IOException or TimeoutException or UnauthorizedAccessException) { status.Text = exception.Message; }
             finally { busy = false; foreach (Button child in buttons.Children) child.IsEnabled = true; verify(); }
         }
-        Button Action(string label, Func<Task> operationTask)
+        Button AddAction(string label, Func<Task> operationTask)
         {
             Button button = new() { Content = label };
             button.Click += (_, _) => _ = Run(label, operationTask);
@@ -505,9 +505,9 @@ internal sealed partial class DesktopWindow : Window
         }
         // The Duo peer build's source hash is passed only for a8duo; the dialog itself is reached
         // only with a8pico, so this is null there.
-        Action("Prepare ten-second capture", () => controller.PrepareSupportCaptureAsync(Device, card, Device == "a8duo" ? ((FirmwareOption)firmware.SelectedItem!).PeerRelease.SourceSha256 : null, directory, () => { }, lifetime.Token));
-        Action("Read captured report", () => controller.ReadSupportReportAsync(Device, card, directory, () => { }, lifetime.Token));
-        Action("Turn capture off", () => controller.ResetSupportReportAsync(Device, card, directory, () => { }, lifetime.Token));
+        AddAction("Prepare ten-second capture", () => controller.PrepareSupportCaptureAsync(Device, card, Device == "a8duo" ? ((FirmwareOption)firmware.SelectedItem!).PeerRelease.SourceSha256 : null, directory, () => { }, lifetime.Token));
+        AddAction("Read captured report", () => controller.ReadSupportReportAsync(Device, card, directory, () => { }, lifetime.Token));
+        AddAction("Turn capture off", () => controller.ResetSupportReportAsync(Device, card, directory, () => { }, lifetime.Token));
         panel.Children.Add(buttons);
         Button ok = new() { Content = "Close", HorizontalAlignment = HorizontalAlignment.Right };
         ok.Click += (_, _) => dialog.Close();

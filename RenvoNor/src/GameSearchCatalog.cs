@@ -380,9 +380,9 @@ static class GameSearchCatalog
                     break;
                 case "folder":
                     source = new SourceRule();
-                    foreach (object? value2 in (IList)rule["editions"]!)
+                    foreach (object? edition in (IList)rule["editions"]!)
                     {
-                        SourceFile[] files = ((IList)((Dictionary<string, object?>)value2!)["files"]!)
+                        SourceFile[] files = ((IList)((Dictionary<string, object?>)edition!)["files"]!)
                             .Cast<Dictionary<string, object?>>()
                             .Select(file => new SourceFile
                             {
@@ -912,9 +912,9 @@ static class GameSearchCatalog
                         metadata["maximumArchiveBytes"]),
                     MaximumMembers = Convert.ToInt32(metadata["maximumMembers"])
                 };
-                foreach (IList editions in (IList)metadata["romEditions"]!)
+                foreach (IList edition in (IList)metadata["romEditions"]!)
                 {
-                    rule.Editions.Add(editions.Cast<Dictionary<string, object?>>()
+                    rule.Editions.Add(edition.Cast<Dictionary<string, object?>>()
                         .Select(file => new SourceFile
                         {
                             Name = Convert.ToString(file["name"])!,

@@ -90,15 +90,15 @@ internal static class PicoDuoPeerRepairTools
     {
         FileIntegrity.RejectLinks(root, root);
         Directory.CreateDirectory(root);
-        var own = FileIntegrity.ChildPath(root, "owner.txt");
+        var ownerMarker = FileIntegrity.ChildPath(root, "owner.txt");
         // An existing owner marker must match exactly; otherwise the folder belongs to something
         // else and is never reused or overwritten.
-        if (File.Exists(own)) { if (File.ReadAllText(own) != Owner) throw new IOException("The Library B repair tool cache belongs to another operation."); return; }
+        if (File.Exists(ownerMarker)) { if (File.ReadAllText(ownerMarker) != Owner) throw new IOException("The Library B repair tool cache belongs to another operation."); return; }
         // A folder without a marker is only claimed when empty, so unrelated files already there
         // are never mixed into the cache.
         if (Directory.EnumerateFileSystemEntries(root).Any()) throw new IOException("The Library B repair tool cache is not empty and cannot be claimed.");
         // CreateNew makes the claim fail if another process writes the marker first.
-        using var stream = new FileStream(own, FileMode.CreateNew, FileAccess.Write, FileShare.Read); using var writer = new StreamWriter(stream); writer.Write(Owner);
+        using var stream = new FileStream(ownerMarker, FileMode.CreateNew, FileAccess.Write, FileShare.Read); using var writer = new StreamWriter(stream); writer.Write(Owner);
     }
     static bool Ready(string root, PicoDuoPeerRepairToolRecipe tool) =>
         tool.Members.All(member => { var path = FileIntegrity.ChildPath(root, member.Path);

@@ -147,10 +147,10 @@ DeviceId=0011223344556677
         Rejects(() => PicoDuoPeerRepairGuard.ReadArguments("-f"), "An option cannot replace the fixed save output path.");
 
         // Every wrong/empty/mixed/pending/uncommitted/foreign B role is rejected before the second read and Copy.
-        foreach (byte[] id in readbackMutants)
+        foreach (byte[] mutant in readbackMutants)
         {
             Host host = Host(freshWorkspace);
-            Reader reader = new() { First = id };
+            Reader reader = new() { First = mutant };
             await RejectsAsync(async () => await new PicoDuoPeerRepairCoordinator(host, reader).RepairAsync(proof, host.Volume, targetB65Uf2, true, CancellationToken.None), "Invalid first role proof reached Copy.");
             // Exactly one read shows the coordinator stops at the first bad proof. It neither
             // takes a second read nor retries.
@@ -159,10 +159,10 @@ DeviceId=0011223344556677
 
         // A role change before the immediate second read is not copied.
         Host swapped = Host(freshWorkspace);
-        Reader identity = new() { First = legacyBReadback, Second = actualAReadback };
-        await RejectsAsync(async () => await new PicoDuoPeerRepairCoordinator(swapped, identity).RepairAsync(proof, swapped.Volume, targetB65Uf2, true, CancellationToken.None), "Role change before Copy was admitted.");
+        Reader swappedReader = new() { First = legacyBReadback, Second = actualAReadback };
+        await RejectsAsync(async () => await new PicoDuoPeerRepairCoordinator(swapped, swappedReader).RepairAsync(proof, swapped.Volume, targetB65Uf2, true, CancellationToken.None), "Role change before Copy was admitted.");
         // Two reads show the second read ran and caught the swapped role before Copy.
-        Check(swapped.Copies == 0 && identity.Reads == 2, "The immediate second read is required before copying.");
+        Check(swapped.Copies == 0 && swappedReader.Reads == 2, "The immediate second read is required before copying.");
 
         foreach (string failure in new[] { "declined", "ambiguous", "changed", "enumeration", "timeout" })
         {

@@ -74,12 +74,12 @@ internal static class PicoDuoPeerRepairGuard
 		Require(protectedDigest == TargetPrefix || (legacy && protectedDigest == OriginalPrefix), "The selected board's protected firmware is not a supported Library B profile. Nothing was sent.");
 		var app = image.Slice(ApplicationOffset);
 		Require(app.Length == ApplicationBytes && Digest(app) == application && Crc32(app) == crc, "The selected BOOTSEL board is not the checked Library B application. Nothing was sent.");
-		var j = image.Slice(LatestJournal(image), 4096);
-		uint rec = Word(j, 16);
+		var journal = image.Slice(LatestJournal(image), 4096);
+		uint recoveryState = Word(journal, 16);
 		// Only state 0 or 6 passes, and the journal must describe exactly this application's
 		// length and CRC.
-		Require((rec == 0 || rec == 6) && Word(j, 24) == ApplicationBytes && Word(j, 28) == crc, "Library B has pending or inconsistent recovery state. Nothing was sent.");
-		if (rec == 6) Require(Word(j, 20) != 0 && Word(j, 32) == ApplicationBytes && Word(j, 36) == crc, "Library B's committed journal is inconsistent. Nothing was sent.");
+		Require((recoveryState == 0 || recoveryState == 6) && Word(journal, 24) == ApplicationBytes && Word(journal, 28) == crc, "Library B has pending or inconsistent recovery state. Nothing was sent.");
+		if (recoveryState == 6) Require(Word(journal, 20) != 0 && Word(journal, 32) == ApplicationBytes && Word(journal, 36) == crc, "Library B's committed journal is inconsistent. Nothing was sent.");
 		// The vector table sits 0x100 into the application; the stack top must be 8-byte aligned
 		// in RAM and the entry point must be a Thumb address inside the readback window.
 		uint stackTop = Word(app, 0x100), initialPc = Word(app, 0x104);
