@@ -20,7 +20,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using JalveTo.DesktopLibrary;
-using SystemWatcher = System.IO.FileSystemWatcher;
 
 internal sealed partial class DesktopWindow : Window
 {
