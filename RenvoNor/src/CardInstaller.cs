@@ -231,8 +231,7 @@ internal static class CardInstaller {
                 throw new IOException("Selected items require different versions of " + file.Path);
             desired[file.Path] = file;
         }
-        var id = Guid.NewGuid();
-        string transaction = id.ToString("N");
+        string transaction = Guid.NewGuid().ToString("N");
         string stagingPrefix = ".mpe/staging/" + transaction + "/";
         string backupPrefix = ".mpe/backups/" + transaction + "/";
         var journal = new CardJournal { Device = device, Transaction = transaction };

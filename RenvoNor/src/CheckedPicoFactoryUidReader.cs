@@ -109,8 +109,7 @@ internal static class PicoFactoryIdentityFlow
             return host;
         // Binds the identity and step at creation time, so it must be created after the session
         // has reached Erasing or Installing for the current board.
-        IPicoBootselHost transfer = new BoundUidCopyHost(session, host, reader);
-        return transfer;
+        return new BoundUidCopyHost(session, host, reader);
     }
 
     static Task<PicoBootselVolume> Bind(

@@ -266,10 +266,9 @@ sealed partial class DesktopWindow : Window
 
     private async Task ShowGuideAsync(bool automatic = false)
     {
-        var settings = controller.Settings;
         // An automatic showing passes true for the dismissed state. The result returned by the
         // guide is what gets stored.
-        settings.FirstRunGuideDismissed = await DesktopInfo.ShowGuideAsync(this, Device, automatic || controller.Settings.FirstRunGuideDismissed);
+        controller.Settings.FirstRunGuideDismissed = await DesktopInfo.ShowGuideAsync(this, Device, automatic || controller.Settings.FirstRunGuideDismissed);
         controller.SaveSettings();
     }
     private void RefreshUpdateAction() => RenderLibrary();

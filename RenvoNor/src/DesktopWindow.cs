@@ -187,7 +187,7 @@ internal sealed partial class DesktopWindow : Window
         ToggleIncluded(c128Desktop, false);
         Require(!c128Settings.IncludeHamsterOS && desktop.IsChecked == false && !c128Settings.SelectedEntries.Contains(c128Desktop.Id), "Excluding the C128 desktop card must disable its desktop installation.");
         desktop.IsChecked = true;
-        Require(c128Settings.IncludeHamsterOS && c128Settings.SelectedEntries.Contains(c128Desktop.Id) && ((object)desktop.Content).ToString().StartsWith("HamsterOS128", System.StringComparison.Ordinal), "Rechecking HamsterOS128 must restore its card and platform-specific desktop label.");
+        Require(c128Settings.IncludeHamsterOS && c128Settings.SelectedEntries.Contains(c128Desktop.Id) && desktop.Content.ToString().StartsWith("HamsterOS128", System.StringComparison.Ordinal), "Rechecking HamsterOS128 must restore its card and platform-specific desktop label.");
 
         TitleDefinition c128 = Offered("c128-sq1");
         string c128Path = System.IO.Path.Combine(root, "c128-selected-originals");

@@ -47,8 +47,7 @@ static class EmbeddedCatalog {
     /// lists instead of throwing.
     /// </summary>
     internal static Dictionary<string, object> Read(string name) {
-        Assembly assembly = Assembly.GetExecutingAssembly();
-        using (Stream stream = assembly.GetManifestResourceStream(name)) {
+        using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(name)) {
             if (stream == null) return new Dictionary<string, object>();
             using (StreamReader reader = new StreamReader(stream)) return Json.Parse(reader.ReadToEnd());
         }

@@ -291,7 +291,7 @@ DeviceId=0011223344556677
         // without write sharing. The empty append leaves its content and digest unchanged.
         File.AppendAllText(executable, string.Empty);
         Check(true, "Rejected arguments release tool file handles before any process can start.");
-        var native = new Host(); Host boundHost = native;
+        var boundHost = new Host();
         boundHost.Volume = new PicoBootselVolume { Root = Path.Combine(freshWorkspace, "rom-volume"), Identity = "RP2040:0123456789ABCDEF", BoardId = "RPI-RP2" };
         var nativeRunner = new Runner { Readback = legacyBReadback };
         var nativeAdapter = new NativePicoDuoPeerReadback(boundHost, tool, Path.Combine(freshWorkspace, "native-good"), nativeRunner);

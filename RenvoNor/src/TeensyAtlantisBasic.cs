@@ -54,9 +54,8 @@ static class TeensyAtlantisBasic {
             string original = item.Path; SourceFile expected = item.Profile;
             string copy = Path.Combine(destination, expected.Name);
             File.Copy(original, copy, false);
-            FileAttributes copied = File.GetAttributes(copy);
             // Clears ReadOnly, which copies of write-protected originals would otherwise keep.
-            File.SetAttributes(copy, copied & ~FileAttributes.ReadOnly);
+            File.SetAttributes(copy, File.GetAttributes(copy) & ~FileAttributes.ReadOnly);
             // Hashes both the copy and the source again, so that a change during the copy aborts
             // the staging.
             if (new FileInfo(copy).Length != expected.Bytes || Hash(copy) != expected.Hash || Hash(original) != expected.Hash)

@@ -139,7 +139,7 @@ public sealed class LibraryShell : UserControl
         productTitle.Text = state.ProductTitle;
         version.Text = "Version " + state.Version;
         help.Content = state.HasUnreadNews
-            ? (object)new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { new TextBlock { Text = "Help", VerticalAlignment = VerticalAlignment.Center }, NewsBadge() } }
+            ? new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { new TextBlock { Text = "Help", VerticalAlignment = VerticalAlignment.Center }, NewsBadge() } }
             : "Help";
         scan.IsEnabled = updates.IsEnabled = support.IsEnabled = idle;
         // Tabs and cards are rebuilt only when what they show changed, so status and progress
@@ -172,8 +172,7 @@ public sealed class LibraryShell : UserControl
         lastReport.IsEnabled = export.IsEnabled = idle;
         // Cancel replaces Prepare while an operation runs; once asked, it stays visible but
         // disabled until the operation ends.
-        string cancelText = state.CancellationRequested ? "Cancelling…" : "Cancel";
-        cancel.Content = cancel.Tag = cancelText;
+        cancel.Content = cancel.Tag = state.CancellationRequested ? "Cancelling…" : "Cancel";
         cancel.IsVisible = state.Busy && state.CanCancel;
         cancel.IsEnabled = !state.CancellationRequested;
         prepare.IsVisible = idle;
