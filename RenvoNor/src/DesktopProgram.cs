@@ -57,7 +57,7 @@ internal static class DesktopProgram
                 if (rid.Length == 0) rid = DesktopUpdateService.CurrentRid;
                 // The size cap of 128 KiB keeps an oversized or wrong file from being read whole
                 // into memory as a manifest.
-                if (!File.Exists(archive) || !File.Exists(manifest) || new FileInfo(manifest).Length > 131072L)
+                if (!File.Exists(archive) || !File.Exists(manifest) || new FileInfo(manifest).Length > DesktopUpdateService.ManifestLimit)
                     throw new InvalidDataException("Choose an update archive and its manifest.");
                 string json = File.ReadAllText(manifest);
                 using var document = JsonDocument.Parse(json);

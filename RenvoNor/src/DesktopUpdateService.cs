@@ -28,7 +28,7 @@ internal static class DesktopUpdateService
     private const string DownloadPrefix = "/downloads/power-engine/";
     // The same cap as the --verify-update-archive manifest limit, so an oversized answer is never
     // read whole into memory.
-    private const int ManifestLimit = 131072;
+    internal const int ManifestLimit = 131072;
 
     /// <summary>
     /// Tests hand the service their own handler here, so no request leaves the process. Null uses

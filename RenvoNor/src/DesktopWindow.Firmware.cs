@@ -227,7 +227,7 @@ sealed partial class DesktopWindow : Window
                     ?? throw new IOException("Connect the Duo's normal USB through U1 / Library A and refresh first.");
                 using var connection = host.Open(value);
                 var liveNormal = PicoDuoPeerRepairGuard.ValidateNormal(
-                    AtariFirmwareUsb.ParseReply(connection.Query("INFO", 5000, token), value.PortName));
+                    AtariFirmwareUsb.ParseReply(connection.Query("INFO", AtariFirmwareUsb.InfoTimeoutMilliseconds, token), value.PortName));
                 host.Verify(card.Root, card.Identity, "a8duo");
                 return (liveNormal, value);
             }, token);
@@ -248,7 +248,7 @@ sealed partial class DesktopWindow : Window
                 if (value == null || value.UsbIdentity != endpoint.value.UsbIdentity)
                     throw new IOException("The cartridge changed while checking the repair reader. Refresh before continuing.");
                 using var connection = host.Open(value);
-                var current = AtariFirmwareUsb.ParseReply(connection.Query("INFO", 5000, token), value.PortName);
+                var current = AtariFirmwareUsb.ParseReply(connection.Query("INFO", AtariFirmwareUsb.InfoTimeoutMilliseconds, token), value.PortName);
                 var verifiedNormal = PicoDuoPeerRepairGuard.ValidateNormal(current);
                 // The device ID from the fresh INFO reply must match the first reading, ignoring
                 // case, before the cartridge is ejected.

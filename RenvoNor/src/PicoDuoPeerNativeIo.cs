@@ -94,7 +94,7 @@ internal sealed class NativePicoDuoPeerReadback : IPicoDuoPeerReadback
 				// before the bytes are trusted.
 				PicoDuoPeerRepairGuard.BindSole(host, bound);
 				PicoDuoPeerRepairGuard.RejectLinks(output);
-				if (!File.Exists(output) || new FileInfo(output).Length != 434_176) throw new IOException("The read-only board save is missing or incomplete. Nothing was sent.");
+				if (!File.Exists(output) || new FileInfo(output).Length != PicoDuoPeerRepairGuard.ReadbackBytes) throw new IOException("The read-only board save is missing or incomplete. Nothing was sent.");
 				byte[] image = await File.ReadAllBytesAsync(output, cancel).ConfigureAwait(false); PicoDuoPeerRepairGuard.ValidateReadback(image); return image;
 			}
 			finally { foreach (var stream in locks) stream.Dispose(); }

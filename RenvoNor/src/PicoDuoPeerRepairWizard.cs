@@ -221,7 +221,7 @@ internal sealed class PicoDuoPeerRepairWizard : Window
                 normalHost.Verify(card.Root, card.Identity, "a8duo");
                 using (var connection = normalHost.Open(normal))
                 {
-                    var running = AtariFirmwareUsb.ParseReply(connection.Query("INFO", 5000, lifetime.Token), normal.PortName);
+                    var running = AtariFirmwareUsb.ParseReply(connection.Query("INFO", AtariFirmwareUsb.InfoTimeoutMilliseconds, lifetime.Token), normal.PortName);
                     var media = connection.Query("MEDIA", 2500, lifetime.Token);
                     // The running firmware report and the media reply are compared against the
                     // proof taken before the repair.
