@@ -98,8 +98,8 @@ static class AtariPreparationPolicy {
                 return Stop("Finish the cartridge's pending firmware recovery, then reconnect normal USB storage and refresh. Do not start another erase or factory installation.");
             }
         }
-        // This check only trips when both versions are reported. The check at 81 repeats it after
-        // liveness is known, so that one also stops when only one side is empty.
+        // This check only trips when both versions are reported. The later PeerVersion check repeats
+        // it after liveness is known, so that one also stops when only one side is empty.
         if (option.Target == "a8duo" && f != null && f.Get("FirmwareVersion").Length > 0 &&
             f.Get("PeerVersion").Length > 0 && f.Get("PeerVersion") != f.Get("FirmwareVersion")) {
             return Stop("The Duo boards report different firmware versions. Finish the matching paired update and refresh normal USB storage. No erase or factory installation was started.");

@@ -260,7 +260,6 @@ internal static class RuntimeCaptureStartupChecks
             Check(cohortImages.Count==(target=="a8duo"?2:1),"actual packaged factory images match the current source-qualified cohort: "+target);
             var actualReport=AtariPreparationChecks.Report(actual,true);
             var actualScan=new CardScan{Root="fixture-unused",Identity="native-usability-"+target,Firmware=actualReport};
-            // The accepted middle-tier policy is intentionally unchanged.
             // Native readiness must not request another BOOTSEL loop or silently
             // turn the same confirmed card back into a quarantine state.
             Check(AtariPreparationPolicy.Inspect(actual,actualScan,Array.Empty<BootselAttestation>()).Action==AtariPreparationAction.Continue,"matching live firmware permits library preparation without another BOOTSEL loop: "+target);
