@@ -402,7 +402,7 @@ sealed class PicoFactorySession
 
     internal void BeginErase(PicoBootselVolume volume, bool consent)
     {
-        if (Step != PicoFactoryStep.Start || !consent || volume == null || string.IsNullOrWhiteSpace(volume.Identity))
+        if (Step != PicoFactoryStep.ChooseBoard || !consent || volume == null || string.IsNullOrWhiteSpace(volume.Identity))
             throw new InvalidOperationException("Confirm the erase warning and select the correct BOOTSEL board first.");
         var identity = BoardIdentity(volume);
         // Stops the same board from being installed twice. On the Duo, two boards reporting one
